@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using CALSAVO.Core.Extensions;
+
+namespace CALSAVO.Agent;
+
+/// <summary>
+/// CALSAVO agent entry point. Hosted as Windows service / systemd service.
+/// </summary>
+public class Program
+{
+    public const string SERVICE_NAME = "CALSAVO Agent";
+
+    public static int Main(string[] args)
+    {
+        var builder = Host.CreateApplicationBuilder(args);
+
+        builder.Configuration.AddCommandLine(
+            args,
+            new Dictionary<string, string>
+            {
+                ["--workspace"] = "Agent:Workspace"
+            });
+
+        builder.Services.AddWindowsService(options => options.ServiceName = SERVICE_NAME);
+        builder.Services.AddSystemd();
+
+        builder.Services.AddCalsavoCore();
+
+        builder.Services.Configure<AgentOptions>(builder.Configuration.GetSection("Agent"));
+        builder.Services.PostConfigure<AgentOptions>(options =>
+        {
+            if (!string.IsNullOrWhiteSpace(options.Workspace))
+            {
+                // Relative workspace settings are resolved with the content root as the base.
+                options.Workspace = Path.GetFullPath(options.Workspace, builder.Environment.ContentRootPath);
+                if (!string.IsNullOrWhiteSpace(options.OutputDirectory))
+                {
+                    options.OutputDirectory = Path.GetFullPath(options.OutputDirectory, options.Workspace);
+                }
+            }
+        });
+
+        builder.Services.AddHostedService<LicenseRefreshService>();
+        builder.Services.AddHostedService<JobSchedulerService>();
+
+        var host = builder.Build();
+
+        var logger = host.Services.GetRequiredService<ILogger<Program>>();
+        var options = host.Services.GetRequiredService<IOptions<AgentOptions>>().Value;
+
+        if (string.IsNullOrWhiteSpace(options.Workspace))
+        {
+            logger.LogCritical("Workspace is not configured. Set Agent:Workspace in appsettings.json, Agent__Workspace environment variable or start with --workspace <path>");
+            return 2;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.TimeZone) && TimeZoneInfo.TryFindSystemTimeZoneById(options.TimeZone, out _) == false)
+        {
+            logger.LogCritical("Time zone \"{TimeZone}\" from Agent:TimeZone was not found", options.TimeZone);
+            return 2;
+        }
+        if (options.RefreshInterval <= TimeSpan.Zero)
+        {
+            logger.LogCritical("Agent:RefreshInterval must be positive");
+            return 2;
+        }
+
+        host.Run();
+        return 0;
+    }
+}

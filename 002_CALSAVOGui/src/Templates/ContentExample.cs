@@ -1,0 +1,29 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.LogicalTree;
+using Avalonia.Metadata;
+
+namespace CALSAVO.Gui.Templates;
+
+public class ContentExample : TemplatedControl
+{
+    public static readonly StyledProperty<object?> ContentProperty =
+        ContentControl.ContentProperty.AddOwner<Panel>();
+
+    [Content]
+    public object? Content
+    {
+        get => GetValue(ContentProperty);
+        set
+        {
+            if (GetValue(ContentProperty) is ILogical logicalChild)
+                LogicalChildren.Remove(logicalChild);
+
+            SetValue(ContentProperty, value);
+
+            if (value is ILogical logicalChild2)
+                LogicalChildren.Add(logicalChild2);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace CALSAVO.Gui.Views;
+
+public partial class ServersView : UserControl
+{
+}

@@ -1,0 +1,8 @@
+namespace CALSAVO.Tui.Framework;
+
+enum MouseAction
+{
+    Click,
+    WheelUp,
+    WheelDown,
+}

@@ -1,0 +1,3 @@
+using CALSAVO.Tui;
+
+return await TuiProgram.RunAsync(args);

@@ -1,0 +1,14 @@
+using CALSAVO.Core.Models.Configuration.DatabaseList;
+using CALSAVO.Core.Models.Configuration.DatabaseServer;
+using CALSAVO.Core.Models.Configuration.Target;
+
+using Spectre.Console;
+using Spectre.Console.Rendering;
+
+
+namespace CALSAVO.CLI.Service
+{
+    internal class InputFormGeneratorService
+    {
+    }
+}
