@@ -1,6 +1,5 @@
 namespace CALSAVO.Licensing
 {
-    public enum LicenseStateKind { Evaluation, EvaluationExtended, EvaluationExpired, Licensed, FormatChanged, LicenseExpired, LicenseInvalid }
     public sealed record LicenseStatus(
         LicenseStateKind State,
         string Message,
@@ -10,8 +9,8 @@ namespace CALSAVO.Licensing
         DateTimeOffset? TokenExpires = null,
         int? EvaluationDaysLeft = null)
     {
-        public bool CanRun => State is LicenseStateKind.Evaluation or LicenseStateKind.EvaluationExtended or LicenseStateKind.Licensed or LicenseStateKind.FormatChanged;
-        public bool IsLicensed => State is LicenseStateKind.Licensed or LicenseStateKind.FormatChanged or LicenseStateKind.LicenseExpired or LicenseStateKind.LicenseInvalid;
+        public bool CanRun => State is LicenseStateKind.DevelopmentBuild or LicenseStateKind.Evaluation or LicenseStateKind.Licensed or LicenseStateKind.GracePeriod;
+        public bool IsLicensed => State is LicenseStateKind.Licensed or LicenseStateKind.GracePeriod or LicenseStateKind.Expired or LicenseStateKind.UpdatesEnded;
     }
     public sealed class LicenseException(string message, string code) : Exception(message)
     {
