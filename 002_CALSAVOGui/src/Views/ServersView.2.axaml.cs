@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace CALSAVO.Gui.Views;
-
-public partial class ServersView : UserControl
-{
-}
