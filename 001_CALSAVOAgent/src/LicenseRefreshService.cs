@@ -70,8 +70,8 @@ public class LicenseRefreshService(
 
         var level = status.State switch
         {
-            LicenseStateKind.Licensed or LicenseStateKind.NotEnforced => LogLevel.Information,
-            LicenseStateKind.InGrace or LicenseStateKind.Limited => LogLevel.Warning,
+            LicenseStateKind.Licensed or LicenseStateKind.DevelopmentBuild => LogLevel.Information,
+            LicenseStateKind.GracePeriod or LicenseStateKind.Evaluation => LogLevel.Warning,
             _ => LogLevel.Error
         };
 

@@ -19,6 +19,24 @@ public class Program
 
     public static int Main(string[] args)
     {
+        var exitCode = Build(args, out var host);
+
+        if (exitCode == 0)
+        {
+            host!.Run();
+        }
+
+        return exitCode;
+    }
+
+    /// <summary>
+    /// Builds the agent host and checks its settings: 0 with the host, or the exit code 2 without one.
+    /// Tests add their own services (a TimeProvider, a logger) with <paramref name="configure"/>.
+    /// </summary>
+    internal static int Build(string[] args, out IHost? host, Action<IServiceCollection>? configure = null)
+    {
+        host = null;
+
         var builder = Host.CreateApplicationBuilder(args);
 
         builder.Configuration.AddCommandLine(
@@ -50,10 +68,12 @@ public class Program
         builder.Services.AddHostedService<LicenseRefreshService>();
         builder.Services.AddHostedService<JobSchedulerService>();
 
-        var host = builder.Build();
+        configure?.Invoke(builder.Services);
 
-        var logger = host.Services.GetRequiredService<ILogger<Program>>();
-        var options = host.Services.GetRequiredService<IOptions<AgentOptions>>().Value;
+        var built = builder.Build();
+
+        var logger = built.Services.GetRequiredService<ILogger<Program>>();
+        var options = built.Services.GetRequiredService<IOptions<AgentOptions>>().Value;
 
         if (string.IsNullOrWhiteSpace(options.Workspace))
         {
@@ -72,7 +92,7 @@ public class Program
             return 2;
         }
 
-        host.Run();
+        host = built;
         return 0;
     }
 }
