@@ -10,6 +10,8 @@ MYDATA=/tmp/calsavo-mariadb
 if ! pg_isready -q -h 127.0.0.1 -p 5432; then
   rm -rf "$PGDATA"; mkdir -p "$PGDATA"; chown postgres "$PGDATA"
   su postgres -c "$PGBIN/initdb -D $PGDATA -U postgres -A scram-sha-256 --pwfile=<(echo postgres)" >/dev/null
+  # the superuser is trusted on loopback, so server discovery can read the version as it does on a fresh install
+  sed -i '1i host all postgres 127.0.0.1/32 trust' "$PGDATA/pg_hba.conf"
   su postgres -c "$PGBIN/pg_ctl -D $PGDATA -o '-h 127.0.0.1 -p 5432 -k /tmp' -l $PGDATA/server.log start -w" >/dev/null
   export PGPASSWORD=postgres
   psql -q -h 127.0.0.1 -U postgres -c "CREATE USER calsavo PASSWORD 'calsavo'"

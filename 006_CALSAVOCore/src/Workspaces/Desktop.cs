@@ -1,9 +1,40 @@
+using System.Diagnostics;
+
 namespace CALSAVO.Core.Workspaces;
 
-// CONTRACT STUB: replaced by the configuration helper (issue 3)
+/// <summary>The desktop of this computer, and the desktop app (<c>calsavo-gui</c>) on it.</summary>
 public static class Desktop
 {
-    public static bool IsAvailable => throw new NotImplementedException();
-    public static string? FindApp() => throw new NotImplementedException();
-    public static void StartApp(string app, string? workspacePath) => throw new NotImplementedException();
+    public const string APP_NAME = "calsavo-gui";
+
+    /// <summary>True when windows can be shown: on Windows and macOS, and on Linux with an X or Wayland display.</summary>
+    public static bool IsAvailable =>
+        OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
+        || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))
+        || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WAYLAND_DISPLAY"));
+
+    /// <summary>The desktop app beside the running program, else on the PATH; null when there is none.</summary>
+    public static string? FindApp()
+    {
+        string file = OperatingSystem.IsWindows() ? APP_NAME + ".exe" : APP_NAME;
+        var folders = new[] { AppContext.BaseDirectory }
+            .Concat((Environment.GetEnvironmentVariable("PATH") ?? string.Empty)
+                .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+
+        return folders
+            .Select(folder => Path.Combine(folder, file))
+            .FirstOrDefault(File.Exists);
+    }
+
+    /// <summary>Starts the desktop app on the workspace (or on its chooser when there is none) and leaves it running.</summary>
+    public static void StartApp(string app, string? workspacePath)
+    {
+        var start = new ProcessStartInfo(app) { UseShellExecute = false };
+        if (!string.IsNullOrEmpty(workspacePath))
+        {
+            start.ArgumentList.Add(workspacePath);
+        }
+
+        using var process = Process.Start(start);
+    }
 }

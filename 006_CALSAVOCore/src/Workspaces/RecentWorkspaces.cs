@@ -1,9 +1,53 @@
 namespace CALSAVO.Core.Workspaces;
 
-// CONTRACT STUB: replaced by the configuration helper (issue 3)
+/// <summary>
+/// The workspaces opened last on this computer, newest first. Kept in the settings folder, so the terminal UI and
+/// the desktop app share them.
+/// </summary>
 public static class RecentWorkspaces
 {
-    public static IReadOnlyList<string> Get() => throw new NotImplementedException();
-    public static void Add(string path) => throw new NotImplementedException();
-    public static void Remove(string path) => throw new NotImplementedException();
+    public const int MAX_COUNT = 10;
+
+    private static string FilePath => Path.Combine(Workspace.SettingsDirectory, "recent-workspaces.txt");
+
+    /// <summary>Paths are compared as the file system of this computer does.</summary>
+    private static StringComparer Comparer => OperatingSystem.IsLinux() ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase;
+
+    public static IReadOnlyList<string> Get()
+    {
+        if (!File.Exists(FilePath))
+        {
+            return [];
+        }
+
+        return File.ReadAllLines(FilePath)
+            .Select(line => line.Trim())
+            .Where(line => line.Length > 0)
+            .Distinct(Comparer)
+            .ToList();
+    }
+
+    /// <summary>Puts the workspace first in the list.</summary>
+    public static void Add(string path)
+    {
+        path = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
+        Save(Get().Where(p => !Comparer.Equals(p, path)).Prepend(path).Take(MAX_COUNT));
+    }
+
+    /// <summary>Takes the workspace off the list; the folder is kept.</summary>
+    public static void Remove(string path)
+    {
+        var paths = Get();
+        var kept = paths.Where(p => !Comparer.Equals(p, path)).ToList();
+        if (kept.Count != paths.Count)
+        {
+            Save(kept);
+        }
+    }
+
+    private static void Save(IEnumerable<string> paths)
+    {
+        Directory.CreateDirectory(Workspace.SettingsDirectory);
+        File.WriteAllLines(FilePath, paths);
+    }
 }

@@ -1,0 +1,44 @@
+using System.Data;
+using CALSAVO.Core.Models.Configuration;
+using CALSAVO.Core.Secrets;
+using MySqlConnector;
+
+namespace CALSAVO.Core.Services.DatabaseServices;
+
+/// <summary>MySQL and MariaDB: SHOW DATABASES without the system schemas.</summary>
+public class MySqlDatabaseService(SecretResolver secrets) : IDatabaseService
+{
+    private static readonly HashSet<string> SystemSchemas = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "information_schema", "mysql", "performance_schema", "sys"
+    };
+
+    public async Task<IReadOnlyList<string>> GetDatabasesAsync(DatabaseServer server, CancellationToken cancellationToken)
+    {
+        await using var connection = new MySqlConnection(Builder(server).ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await using var command = new MySqlCommand("SHOW DATABASES", connection);
+        var databases = new List<string>();
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
+        while (await reader.ReadAsync(cancellationToken))
+        {
+            var name = reader.GetString(0);
+            if (!SystemSchemas.Contains(name)) databases.Add(name);
+        }
+        return databases;
+    }
+
+    public async Task<DataTable> QueryAsync(DatabaseServer server, string database, string sql, CancellationToken cancellationToken)
+    {
+        var builder = Builder(server);
+        builder.Database = database;
+
+        await using var connection = new MySqlConnection(builder.ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await using var command = new MySqlCommand(sql, connection);
+        return await QueryResults.ReadAsync(command, cancellationToken);
+    }
+
+    private MySqlConnectionStringBuilder Builder(DatabaseServer server)
+        => new(secrets.Resolve(server.ConnectionString) ?? string.Empty);
+}

@@ -1,0 +1,40 @@
+using System.Data;
+using CALSAVO.Core.Models.Configuration;
+using CALSAVO.Core.Secrets;
+using Npgsql;
+
+namespace CALSAVO.Core.Services.DatabaseServices;
+
+/// <summary>PostgreSQL: the databases that are no template and allow connections.</summary>
+public class PostgreSqlDatabaseService(SecretResolver secrets) : IDatabaseService
+{
+    public async Task<IReadOnlyList<string>> GetDatabasesAsync(DatabaseServer server, CancellationToken cancellationToken)
+    {
+        var builder = Builder(server);
+        // Without a database Npgsql opens the one named after the user, which seldom exists
+        if (string.IsNullOrEmpty(builder.Database)) builder.Database = "postgres";
+
+        await using var connection = new NpgsqlConnection(builder.ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await using var command = new NpgsqlCommand(
+            "SELECT datname FROM pg_database WHERE NOT datistemplate AND datallowconn ORDER BY datname", connection);
+        var databases = new List<string>();
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
+        while (await reader.ReadAsync(cancellationToken)) databases.Add(reader.GetString(0));
+        return databases;
+    }
+
+    public async Task<DataTable> QueryAsync(DatabaseServer server, string database, string sql, CancellationToken cancellationToken)
+    {
+        var builder = Builder(server);
+        builder.Database = database;
+
+        await using var connection = new NpgsqlConnection(builder.ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await using var command = new NpgsqlCommand(sql, connection);
+        return await QueryResults.ReadAsync(command, cancellationToken);
+    }
+
+    private NpgsqlConnectionStringBuilder Builder(DatabaseServer server)
+        => new(secrets.Resolve(server.ConnectionString) ?? string.Empty);
+}

@@ -1,0 +1,30 @@
+using System.Data;
+using System.Data.Common;
+
+namespace CALSAVO.Core.Services.DatabaseServices;
+
+/// <summary>Reads the first result of a query into a DataTable, one column per field.</summary>
+internal static class QueryResults
+{
+    public static async Task<DataTable> ReadAsync(DbCommand command, CancellationToken cancellationToken)
+    {
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
+        var table = new DataTable();
+        for (var i = 0; i < reader.FieldCount; i++)
+        {
+            // A query may name two columns alike (SELECT a.id, b.id); the second one gets a suffix
+            var name = string.IsNullOrEmpty(reader.GetName(i)) ? $"Column{i + 1}" : reader.GetName(i);
+            var unique = name;
+            for (var n = 2; table.Columns.Contains(unique); n++) unique = $"{name}_{n}";
+            table.Columns.Add(unique, reader.GetFieldType(i));
+        }
+
+        var values = new object[reader.FieldCount];
+        while (await reader.ReadAsync(cancellationToken))
+        {
+            reader.GetValues(values);
+            table.Rows.Add(values);
+        }
+        return table;
+    }
+}
