@@ -4,6 +4,7 @@ using CALSAVO.Core.Workspaces;
 using CALSAVO.Licensing;
 using CALSAVO.Tui.Framework;
 using CALSAVO.Tui.Screens;
+using Microsoft.Extensions.DependencyInjection;
 using Spectre.Console;
 using Spectre.Console.Rendering;
 
@@ -94,11 +95,10 @@ internal sealed class TuiApp(IServiceProvider services, CalsavoSession session, 
                 + "The same workspace opens in the desktop app, the terminal UI and the calsavo command.");
             var (key, picked) = Views.List("Workspaces", state, ["Recent workspaces"], recent,
                 r => [Ui.Escape(r.Path)],
-                [new ListAction('o', "open", "Open folder"),
-                 new ListAction('n', "new", "New workspace"),
+                [new ListAction('o', "open", "Open folder", false),
+                 new ListAction('n', "new", "New workspace", false),
                  new ListAction('r', "remove", "Remove from list", true)],
-                header, "No recent workspaces. Press O to open a workspace folder or N to create one.",
-                viewMessage: true);
+                header, "No recent workspaces. Press O to open a workspace folder or N to create one.");
 
             switch (key)
             {
@@ -120,7 +120,7 @@ internal sealed class TuiApp(IServiceProvider services, CalsavoSession session, 
                     }
                     else
                     {
-                        var folder = FileBrowser.Choose("Open a workspace folder", Environment.CurrentDirectory);
+                        var folder = FileBrowser.Choose("Open a workspace folder", Environment.CurrentDirectory, folders: true, extensions: []);
                         if (folder is not null && TryOpen(folder))
                         {
                             return true;
@@ -131,7 +131,7 @@ internal sealed class TuiApp(IServiceProvider services, CalsavoSession session, 
 
                 case "new":
                 {
-                    var path = new PathField("Folder", Core.Workspaces.Workspace.ExamplePath, IsFolder: true)
+                    var path = new PathField("Folder", Core.Workspaces.Workspace.ExamplePath, directories: true)
                     {
                         Required = true,
                         Hint = "An empty or new folder. Enter browses, or type the path",
@@ -272,9 +272,9 @@ internal sealed class TuiApp(IServiceProvider services, CalsavoSession session, 
         Ui.License = status.State switch
         {
             LicenseStateKind.Licensed => ("Licensed", false),
-            LicenseStateKind.Development => ("Development build", false),
-            LicenseStateKind.EvaluationActive => ($"Evaluation, {status.EvaluationDaysLeft} days left", true),
-            LicenseStateKind.OfflineGraceActive => ("License check due", true),
+            LicenseStateKind.DevelopmentBuild => ("Development build", false),
+            LicenseStateKind.Evaluation => ($"Evaluation, {status.EvaluationDaysLeft} days left", true),
+            LicenseStateKind.GracePeriod => ("License check due", true),
             _ => (status.State.ToString(), true),
         };
     }
@@ -313,7 +313,7 @@ internal sealed class TuiApp(IServiceProvider services, CalsavoSession session, 
         }
 
         var status = license.GetStatus();
-        if (status.State is not LicenseStateKind.Development and not LicenseStateKind.Licensed)
+        if (status.State is not LicenseStateKind.DevelopmentBuild and not LicenseStateKind.Licensed)
         {
             rows.Add(new Markup($"[yellow]{Ui.Escape(status.Message)}[/]"));
             rows.Add(Text.Empty);

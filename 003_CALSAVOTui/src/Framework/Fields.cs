@@ -150,7 +150,7 @@ internal sealed class PathField : TextField
 {
     public string[] Extensions { get; init; } = Array.Empty<string>();
 
-    public PathField(string label, string? value, bool folders) : base(label, value) => Folders = folders;
+    public PathField(string label, string? value = null, bool directories = false) : base(label, value) => Folders = directories;
 
     public bool Folders { get; }
 

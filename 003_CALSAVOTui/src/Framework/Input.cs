@@ -54,6 +54,8 @@ internal static class Input
     private static bool ReadRaw()
     {
         if (OperatingSystem.IsWindows()) return WindowsConsole.Read(_raw, OnMouse);
+        // The UI refuses redirected input (Ui.RunAsync), so without a console only keys queued with Push arrive, as in tests.
+        if (Console.IsInputRedirected) return false;
         bool any = false;
         while (Console.KeyAvailable) { _raw.Add(Console.ReadKey(intercept: true)); any = true; }
         return any;

@@ -177,7 +177,7 @@ internal static class Ui
         var console = AnsiConsole.Create(new AnsiConsoleSettings
         {
             Ansi = AnsiSupport.Yes,
-            ColorSystem = AnsiConsole.Profile.Capabilities.ColorSystem,
+            ColorSystem = (ColorSystemSupport)AnsiConsole.Profile.Capabilities.ColorSystem,
             Interactive = InteractionSupport.No,
             Out = new AnsiConsoleOutput(writer)
         });
@@ -205,9 +205,9 @@ internal static class Ui
         }
     }
 
-    public static void Flash(string text, bool succeeded = true)
+    public static void Flash(string text, bool ok = true)
     {
-        _status = (text, succeeded);
+        _status = (text, ok);
         _statusShown = false;
     }
 

@@ -124,7 +124,7 @@ internal static class Views
             var action = actions.FirstOrDefault(a => char.ToLowerInvariant(a.Key) == char.ToLowerInvariant(key.KeyChar) && (!a.NeedsItem || items.Count > 0));
             if (action is not null)
             {
-                return (action.Id, items.Count > 0 ? items[state.Index] : null);
+                return (action.Id, action.NeedsItem && items.Count > 0 ? items[state.Index] : null);
             }
         }
     }
@@ -338,7 +338,7 @@ internal static class Views
         return SPINNER[frame % SPINNER.Length];
     }
 
-    public static IRenderable Details(IEnumerable<(string label, string value)> rows)
+    public static IRenderable Details(params IEnumerable<(string label, string? value)> rows)
     {
         var grid = new Grid().AddColumn(new GridColumn().PadRight(3).NoWrap()).AddColumn();
         foreach ((string? label, string? value) in rows.Where(r => !string.IsNullOrEmpty(r.value)))

@@ -24,8 +24,7 @@ internal sealed class HelpScreen
                 t => ["[bold]" + Ui.Escape(t.Title) + "[/]", "[grey]" + Ui.Escape(t.Covers) + "[/]"],
                 [],
                 new Markup("The documentation is on the website. Enter shows the address of a page"
-                    + (Shell.HasDesktop ? " and opens it in your browser." : ".")),
-                viewMessage: true);
+                    + (Shell.HasDesktop ? " and opens it in your browser." : ".")));
             if (key is "back")
             {
                 return;

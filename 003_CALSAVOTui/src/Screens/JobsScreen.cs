@@ -57,7 +57,7 @@ internal sealed class JobsScreen
                     new ListAction('q', "query", "Edit query", true),
                     new ListAction('e', "edit", "Edit", true),
                     new ListAction('d', "delete", "Delete", true)],
-                emptyText: "No jobs yet. A job runs one query on the databases of its lists, merges the results and delivers them. Press A to add one.");
+                empty: "No jobs yet. A job runs one query on the databases of its lists, merges the results and delivers them. Press A to add one.");
 
             switch (action)
             {
@@ -113,7 +113,7 @@ internal sealed class JobsScreen
                 case null: return;
                 case "run": await RunJobAsync(job); break;
                 case "options":
-                    await ActivatorUtilities.CreateInstance<RunJobScreen>(_services).RunJobAsync(job, editOptions: true);
+                    await ActivatorUtilities.CreateInstance<RunJobScreen>(_services).RunJobAsync(job, askOptions: true);
                     break;
                 case "view":
                     if (queryFile is null)
@@ -150,7 +150,7 @@ internal sealed class JobsScreen
             path = Path.IsPathRooted(job.QueryFilePath)
                 ? job.QueryFilePath
                 : Path.Combine(WorkspaceDirectory, "queries", job.QueryFilePath);
-            if (!Views.Confirm($"Create {Path.GetFileName(path)}?", true, path, defaultYes: false))
+            if (!Views.Confirm($"Create {Path.GetFileName(path)}?", true, path))
             {
                 return;
             }

@@ -181,7 +181,7 @@ internal sealed class ListsScreen
             ("All matching a pattern", "regex"),
         ], existing?.Type == DatabaseList.FilterType.Regex ? "regex" : "names");
 
-        TextField databaseNames = new("Database names", existing?.Type == DatabaseList.FilterType.Names ? existing.Filter : null)
+        TextField databaseNames = new("Database names", existing?.Type == DatabaseList.FilterType.ExactMatch ? existing.Filter : null)
         {
             Required = true,
             Visible = () => mode.Id == "names",
@@ -206,7 +206,7 @@ internal sealed class ListsScreen
             {
                 Name = field.Value,
                 Server = server.Id!,
-                Type = mode.Id == "regex" ? DatabaseList.FilterType.Regex : DatabaseList.FilterType.Names,
+                Type = mode.Id == "regex" ? DatabaseList.FilterType.Regex : DatabaseList.FilterType.ExactMatch,
                 Filter = mode.Id == "regex" ? pattern.Value : string.Join(",", databaseNames.Value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)),
                 Description = description.Value,
             };

@@ -90,7 +90,7 @@ internal sealed class PluginsScreen
         var path = FileBrowser.Choose(
             from == "zip" ? "Plugin .zip file" : "Plugin folder",
             Environment.CurrentDirectory,
-            directories: from == "folder", wantedExtensions: [".zip"]);
+            folders: from == "folder", extensions: [".zip"]);
 
         if (path is null)
         {

@@ -40,7 +40,7 @@ internal sealed class RunJobScreen
                     "[grey]" + Ui.Escape(j.Description) + "[/]",
                 },
                 new[] { new ListAction('o', "options", "Run with options") },
-                emptyMessage: "There are no jobs yet, add one under Jobs (5).");
+                empty: "There are no jobs yet, add one under Jobs (5).");
 
             switch (action)
             {
@@ -58,7 +58,7 @@ internal sealed class RunJobScreen
 
         if (askOptions)
         {
-            var outputDirectory = new PathField("Output folder")
+            var outputDirectory = new PathField("Output folder", null, directories: true)
             {
                 Placeholder = "the output folder of the workspace",
                 Hint = "Also keeps the files here, besides delivering them to the job's targets",
@@ -169,9 +169,21 @@ internal sealed class RunJobScreen
                 var table = reviewRequested.Task.Result;
                 int total = progress.Done - progress.Failed;
                 var header = new Markup($"[bold]Review[/]: {table.Rows.Count} rows from {total} databases. Nothing has been delivered yet.");
-                var action = Views.DataTable("Run › " + job.Name + " › Review", table, header,
-                    new ListAction('d', "deliver", "Deliver"),
-                    new ListAction('x', "discard", "Discard"));
+                string action;
+                try
+                {
+                    action = Views.DataTable("Run › " + job.Name + " › Review", table, header,
+                        [new ListAction('d', "deliver", "Deliver"),
+                        new ListAction('x', "discard", "Discard")]);
+                }
+                catch (NavigateException)
+                {
+                    // Leaving the review for another section cancels the run, so it does not wait on in the background.
+                    cts.Cancel();
+                    reviewAnswer.TrySetResult(false);
+                    Ui.Flash("Job " + job.Name + " cancelled, nothing was delivered", false);
+                    throw;
+                }
                 reviewAnswer.TrySetResult(action == "deliver");
             }
             else
@@ -181,7 +193,7 @@ internal sealed class RunJobScreen
                 var key = Ui.WaitKey(TimeSpan.FromMilliseconds(100));
                 if (key is { Key: ConsoleKey.Escape } or { Key: ConsoleKey.C, Modifiers: ConsoleModifiers.Control })
                 {
-                    if (Views.Confirm("Cancel job " + job.Name + "?", defaultValue: false))
+                    if (Views.Confirm("Cancel job " + job.Name + "?", defaultYes: false))
                     {
                         cts.Cancel();
                         reviewAnswer.TrySetResult(false);
@@ -283,13 +295,13 @@ internal sealed class RunJobScreen
             switch (choice)
             {
                 case "view":
-                    Views.DataTable("Run › " + job.Name + " › Result", result.Data);
+                    Views.DataTable("Run › " + job.Name + " › Result", result.Data, null, []);
                     break;
                 case "failed":
                     Views.List("Run › " + job.Name + " › Failed databases", new ListState(),
                         new[] { "Server", "Database", "Error" }, failed,
                         f => new[] { Ui.Escape(f.ServerName), Ui.Escape(f.DatabaseName), "[red]" + Ui.Escape(f.Exception!.Message) + "[/]" },
-                        footer: null, emptyMessage: null, searchable: false);
+                        []);
                     break;
                 case "again":
                     {

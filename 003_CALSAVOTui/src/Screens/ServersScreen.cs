@@ -46,8 +46,8 @@ internal sealed class ServersScreen
             var (key, server) = Views.List("Servers", _state,
                 new[] { "Name", "Type", "Description" }, servers,
                 s => new[] { $"[bold]{Ui.Escape(s.Name)}[/]", Ui.Escape(ServerTypeInfo.Describe(s.ServerType)), $"[grey]{Ui.Escape(s.Description)}[/]" },
-                new ListAction('a', "add", "Add"), new ListAction('b', "browse", "Browse"),
-                new ListAction('t', "test", "Test", true), new ListAction('e', "edit", "Edit", true), new ListAction('d', "delete", "Delete", true),
+                [new ListAction('a', "add", "Add", false), new ListAction('b', "browse", "Browse", false),
+                new ListAction('t', "test", "Test", true), new ListAction('e', "edit", "Edit", true), new ListAction('d', "delete", "Delete", true)],
                 empty: "No servers yet. Press B to find servers on this computer and the network, or A to add one.");
 
             switch (key)
@@ -128,11 +128,11 @@ internal sealed class ServersScreen
     }
 
     private static bool IsFileType(DatabaseServer.DatabaseServerType type) =>
-        IsFolderType(type) || type is DatabaseServer.DatabaseServerType.SqlServerMdf or DatabaseServer.DatabaseServerType.SQLite;
+        IsFolderType(type) || type is DatabaseServer.DatabaseServerType.MSSQL_LOCALDB_FILE or DatabaseServer.DatabaseServerType.SQLITE_FILE;
 
     private static bool IsFolderType(DatabaseServer.DatabaseServerType type) =>
-        type is DatabaseServer.DatabaseServerType.SqlServerMdfDirectory or DatabaseServer.DatabaseServerType.SqlServerMdfDirectoryRecursive
-            or DatabaseServer.DatabaseServerType.SQLiteDirectory or DatabaseServer.DatabaseServerType.SQLiteDirectoryRecursive;
+        type is DatabaseServer.DatabaseServerType.MSSQL_LOCALDB_FOLDER or DatabaseServer.DatabaseServerType.MSSQL_LOCALDB_FOLDER_RECURSIVE
+            or DatabaseServer.DatabaseServerType.SQLITE_FOLDER or DatabaseServer.DatabaseServerType.SQLITE_FOLDER_RECURSIVE;
 
     private async Task EditAsync(DatabaseServer? existing, DiscoveredServer? found = null)
     {
@@ -147,7 +147,7 @@ internal sealed class ServersScreen
         };
 
         ChoiceField type = null!;
-        var serverTypeValue = existing?.ServerType ?? found?.ServerType ?? DatabaseServer.DatabaseServerType.SqlServer;
+        var serverTypeValue = existing?.ServerType ?? found?.ServerType ?? DatabaseServer.DatabaseServerType.MSSQL;
         var initialConnection = existing?.ConnectionString ?? found?.ConnectionString;
 
         // A connection string, or for file and folder types a path: only the
@@ -186,9 +186,9 @@ internal sealed class ServersScreen
             [name, type, connection, path, folder, description, test])
         {
             // A found server has no credentials, so the user is told to check
-            // the user name and that the password is asked for later.
+            // the user name and that the password is asked for on saving.
             Intro = found is { NeedsCredentials: true }
-                ? new Markup("[yellow]Check the user name in the connection string. The password is asked for after saving and kept as a secret.[/]")
+                ? new Markup("[yellow]Check the user name in the connection string. The password is asked for when you save and kept as a secret.[/]")
                 : null
         };
 
@@ -278,7 +278,7 @@ internal sealed class ServersScreen
     {
         var where = Views.Menu("Servers › Browse servers", new Markup(
             "CALSAVO finds SQL Server, PostgreSQL, MySQL and MariaDB servers, and SQLite and SQL Server database files. Credentials are never found, you add them after."),
-            ("This computer", "local"), ("This computer and the local network", "network"), ("Database files in a folder...", "folder"));
+            [("This computer", "local"), ("This computer and the local network", "network"), ("Database files in a folder...", "folder")]);
         if (where is null)
             return;
 
@@ -286,7 +286,7 @@ internal sealed class ServersScreen
 
         if (where == "folder")
         {
-            var folder = FileBrowser.Choose("Folder with database files", _session.Context.WorkingDirectory, chooseDirectory: true);
+            var folder = FileBrowser.Choose("Folder with database files", _session.Context.WorkingDirectory, folders: true, extensions: []);
             if (folder is null)
                 return;
 
