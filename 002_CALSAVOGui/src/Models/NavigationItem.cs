@@ -7,7 +7,7 @@ namespace CALSAVO.Gui.Models;
 /// One destination in the side menu: which view model it opens, the icon and label on the
 /// button, and whether it needs an open workspace.
 /// </summary>
-public partial class NavigationItem(Type modelType, string iconKey, string label, bool requiresWorkspace)
+public partial class NavigationItem(Type modelType, string iconKey, string label, bool requiresWorkspace = true)
     : ObservableObject
 {
     public Type ModelType { get; } = modelType;

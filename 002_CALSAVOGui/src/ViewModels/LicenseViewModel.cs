@@ -75,18 +75,18 @@ public partial class LicenseViewModel : ViewModelBase, INavigationAware
     {
         StateTitle = status.State switch
         {
-            LicenseStateKind.Development => "Development build",
+            LicenseStateKind.DevelopmentBuild => "Development build",
             LicenseStateKind.Evaluation => $"Evaluation, {status.EvaluationDaysLeft} day(s) left",
-            LicenseStateKind.ExpiredNeedsActivation => "Evaluation ended",
-            LicenseStateKind.Active => "Licensed",
-            LicenseStateKind.ActiveOffline => "License check overdue",
-            LicenseStateKind.ActiveLocked => "License check expired",
-            LicenseStateKind.MajorVersionLocked => "Updates ended",
+            LicenseStateKind.EvaluationExpired => "Evaluation ended",
+            LicenseStateKind.Licensed => "Licensed",
+            LicenseStateKind.GracePeriod => "License check overdue",
+            LicenseStateKind.Expired => "License check expired",
+            LicenseStateKind.UpdatesEnded => "Updates ended",
             _ => status.State.ToString()
         };
         Message = status.Message;
-        IsOk = status.State is LicenseStateKind.Development or LicenseStateKind.Active;
-        IsWarning = status.State is LicenseStateKind.Evaluation or LicenseStateKind.ActiveOffline;
+        IsOk = status.State is LicenseStateKind.DevelopmentBuild or LicenseStateKind.Licensed;
+        IsWarning = status.State is LicenseStateKind.Evaluation or LicenseStateKind.GracePeriod;
         IsProblem = !status.CanRun;
         HasLicense = status.User != null;
         User = status.User ?? string.Empty;

@@ -73,15 +73,15 @@ public partial class MainViewModel : ViewModelBase
 	public void UpdateLicenseSummary()
 	{
 		var status = _license.GetStatus();
-		LicenseNeedsAttention = status.State is not (LicenseStateKind.Licensed or LicenseStateKind.OfflineGrace);
+		LicenseNeedsAttention = status.State is not (LicenseStateKind.Licensed or LicenseStateKind.DevelopmentBuild);
 		LicenseBlocksJobs = !status.CanRun;
 		LicenseSummary = status.State switch
 		{
-			LicenseStateKind.Evaluating => $"Evaluation: {status.EvaluationDaysLeft} day(s) left",
-			LicenseStateKind.EvaluationEnded => "Evaluation ended, activate a license",
-			LicenseStateKind.OfflineOverdue => "License check overdue",
-			LicenseStateKind.OfflineExpired => "License check expired",
-			LicenseStateKind.UpdateEnded => "Updates ended for this version",
+			LicenseStateKind.Evaluation => $"Evaluation: {status.EvaluationDaysLeft} day(s) left",
+			LicenseStateKind.EvaluationExpired => "Evaluation ended, activate a license",
+			LicenseStateKind.GracePeriod => "License check overdue",
+			LicenseStateKind.Expired => "License check expired",
+			LicenseStateKind.UpdatesEnded => "Updates ended for this version",
 			_ => string.Empty,
 		};
 	}

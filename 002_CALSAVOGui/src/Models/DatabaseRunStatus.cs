@@ -1,0 +1,8 @@
+namespace CALSAVO.Gui.Models;
+
+public enum DatabaseRunStatus
+{
+    Running,
+    Succeeded,
+    Failed
+}

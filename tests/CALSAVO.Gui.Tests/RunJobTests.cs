@@ -1,0 +1,81 @@
+using Avalonia.Headless.XUnit;
+using CALSAVO.Core;
+using CALSAVO.Core.Models.Configuration;
+using CALSAVO.Gui.Models;
+using CALSAVO.Gui.Services;
+using CALSAVO.Gui.ViewModels;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace CALSAVO.Gui.Tests;
+
+[Collection("Environment")]
+public class RunJobTests
+{
+    /// <summary>A workspace made through the app with two SQLite shop files, a list of both and job "items".</summary>
+    private static RunJobViewModel Setup(TempEnvironment env)
+    {
+        var provider = Program.CreateServiceProvider();
+        var workspace = Path.Combine(env.Root, "ws");
+        provider.GetRequiredService<IWorkspaceService>().Create(workspace);
+
+        var files = Directory.CreateDirectory(Path.Combine(env.Root, "dbs")).FullName;
+        foreach (var (name, rows) in new[] { ("shop_a", 2), ("shop_b", 1) })
+        {
+            using var connection = new SqliteConnection($"Data Source={Path.Combine(files, name + ".db")};Pooling=false");
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "create table items(id int); " + string.Concat(Enumerable.Range(1, rows).Select(i => $"insert into items values({i});"));
+            command.ExecuteNonQuery();
+        }
+        File.WriteAllText(Path.Combine(workspace, "queries", "items.sql"), "select id from items");
+
+        var configuration = provider.GetRequiredService<CalsavoSession>().Configuration;
+        configuration.AddOrUpdateDatabaseServer(new DatabaseServer { Name = "shops", ServerType = DatabaseServer.DatabaseServerType.SQLITE_FOLDER, ConnectionString = files });
+        configuration.AddOrUpdateDatabaseList(new DatabaseList { Name = "all", Server = "shops", Type = DatabaseList.FilterType.Regex, Filter = "shop_.*" });
+        configuration.AddOrUpdateJob(new Job { Name = "items", QueryFilePath = "items.sql", DatabaseListNames = ["all"], Outputs = ["CSV"], Targets = ["output"] });
+
+        var page = provider.GetRequiredService<RunJobViewModel>();
+        page.OnNavigatedTo("items");
+        return page;
+    }
+
+    [AvaloniaFact]
+    public async Task Runs_the_job_on_every_database_and_delivers_it()
+    {
+        using var env = new TempEnvironment();
+        var page = Setup(env);
+
+        await page.RunJobCommand.ExecuteAsync(null);
+
+        Assert.Null(page.ErrorMessage);
+        Assert.True(page.IsSuccess, page.StatusText);
+        Assert.Equal(new[] { "shop_a.db", "shop_b.db" }, page.DatabaseItems.Select(d => d.DatabaseName).Order());
+        Assert.All(page.DatabaseItems, d => Assert.Equal(DatabaseRunStatus.Succeeded, d.Status));
+        Assert.Equal(3, page.ResultTable!.Rows.Count);
+        Assert.True(Assert.Single(page.TargetResults).Succeeded);
+        Assert.Single(Directory.GetFiles(Path.Combine(env.Root, "ws", "output"), "items_*.csv"));
+    }
+
+    [AvaloniaFact]
+    public async Task Review_shows_the_result_and_discard_delivers_nothing()
+    {
+        using var env = new TempEnvironment();
+        var page = Setup(env);
+        page.PreviewBeforeDeliver = true;
+
+        var run = page.RunJobCommand.ExecuteAsync(null);
+        while (!page.IsAwaitingDelivery && !run.IsCompleted)
+        {
+            await Task.Delay(20);
+        }
+        Assert.Equal(3, page.ResultTable!.Rows.Count);
+        page.DiscardCommand.Execute(null);
+        await run;
+
+        Assert.Contains("discarded", page.StatusText);
+        Assert.Empty(page.TargetResults);
+        Assert.False(Directory.Exists(Path.Combine(env.Root, "ws", "output")) &&
+                     Directory.EnumerateFiles(Path.Combine(env.Root, "ws", "output")).Any());
+    }
+}
