@@ -1,8 +1,9 @@
 using CALSAVO.CLI.Settings;
 using CALSAVO.Core;
-using CALSAVO.Core.Models.Configuration.DatabaseList;
-using CALSAVO.Core.Models.Configuration.DatabaseServer;
-using CALSAVO.Core.Models.Configuration.Target;
+using CALSAVO.Core.Models.Configuration;
+using static CALSAVO.Core.Models.Configuration.DatabaseList;
+using static CALSAVO.Core.Models.Configuration.DatabaseServer;
+using static CALSAVO.Core.Models.Configuration.Target;
 using CALSAVO.Core.Workspaces;
 
 using Spectre.Console;

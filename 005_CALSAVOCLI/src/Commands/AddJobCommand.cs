@@ -1,6 +1,7 @@
 using CALSAVO.CLI.Settings;
 using CALSAVO.Core;
-using CALSAVO.Core.Models.Configuration.Job;
+using CALSAVO.Core.Models.Configuration;
+using static CALSAVO.Core.Models.Configuration.Job;
 
 using Spectre.Console;
 using Spectre.Console.Cli;

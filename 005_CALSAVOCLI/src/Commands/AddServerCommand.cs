@@ -1,6 +1,7 @@
 using CALSAVO.CLI.Settings;
 using CALSAVO.Core;
-using CALSAVO.Core.Models.Configuration.DatabaseServer;
+using CALSAVO.Core.Models.Configuration;
+using static CALSAVO.Core.Models.Configuration.DatabaseServer;
 using CALSAVO.Core.Secrets;
 using CALSAVO.Core.Workspaces;
 

@@ -34,11 +34,11 @@ internal class ListDatabaseListsCommand : Command<BaseCommandSettings>
         foreach (var dbList in lists)
         {
             table.AddRow(
-                dbList.Name,
-                dbList.Server ?? string.Empty,
+                Markup.Escape(dbList.Name),
+                Markup.Escape(dbList.Server ?? string.Empty),
                 dbList.Type.ToString(),
-                dbList.Filter ?? string.Empty,
-                dbList.Description ?? string.Empty);
+                Markup.Escape(dbList.Filter ?? string.Empty),
+                Markup.Escape(dbList.Description ?? string.Empty));
         }
 
         AnsiConsole.Write(table);

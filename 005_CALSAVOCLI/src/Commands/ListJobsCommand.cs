@@ -38,14 +38,14 @@ internal class ListJobsCommand : Command<BaseCommandSettings>
         foreach (var job in jobs)
         {
             table.AddRow(
-                job.Name,
-                job.QueryFilePath ?? string.Empty,
-                job.DatabaseListNames != null ? string.Join(", ", job.DatabaseListNames) : string.Empty,
-                job.OutputName ?? string.Empty,
+                Markup.Escape(job.Name),
+                Markup.Escape(job.QueryFilePath ?? string.Empty),
+                Markup.Escape(job.DatabaseListNames != null ? string.Join(", ", job.DatabaseListNames) : string.Empty),
+                Markup.Escape(job.OutputName ?? string.Empty),
                 Markup.Escape(string.Join(", ", job.Outputs ?? new List<string>())),
                 Markup.Escape(string.Join(", ", job.Targets ?? new List<string>())),
                 Markup.Escape(job.Schedule ?? string.Empty),
-                job.Description ?? string.Empty);
+                Markup.Escape(job.Description ?? string.Empty));
         }
 
         AnsiConsole.Write(table);

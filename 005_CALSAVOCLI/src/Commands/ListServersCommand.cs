@@ -33,10 +33,10 @@ internal class ListServersCommand : Command
         foreach (var server in servers)
         {
             table.AddRow(
-                server.Name,
+                Markup.Escape(server.Name),
                 System.Enum.GetName(typeof(DatabaseServer.DatabaseServerType), server.ServerType) ?? string.Empty,
-                server.ConnectionString ?? string.Empty,
-                server.Description ?? string.Empty);
+                Markup.Escape(server.ConnectionString ?? string.Empty),
+                Markup.Escape(server.Description ?? string.Empty));
         }
 
         AnsiConsole.Write(table);

@@ -91,16 +91,16 @@ internal class RunJobCommand : AsyncCommand<RunJobSettings>
                         {
                             switch (p.Stage)
                             {
-                                case JobProgressStage.DatabasesResolved:
+                                case JobProgressStage.CollectingDatabases:
                                     databasesTask.IsIndeterminate(false);
                                     databasesTask.MaxValue = Math.Max(1, p.Total);
                                     databasesTask.Description = $"Querying {p.Total} databases";
                                     if (p.Total == 0) databasesTask.Value = databasesTask.MaxValue;
                                     break;
-                                case JobProgressStage.DatabaseQueryStarted:
+                                case JobProgressStage.DatabaseStarting:
                                     running++;
                                     break;
-                                case JobProgressStage.DatabaseQueried:
+                                case JobProgressStage.DatabaseFinished:
                                     running--;
                                     if (p.Error != null) failed++;
                                     databasesTask.Increment(1);
@@ -110,14 +110,14 @@ internal class RunJobCommand : AsyncCommand<RunJobSettings>
                                     databasesTask.StopTask();
                                     outputsTask = ctx.AddTask("Writing outputs", true, Math.Max(1, p.Total));
                                     break;
-                                case JobProgressStage.Writing:
+                                case JobProgressStage.OutputFinished:
                                     outputsTask?.Increment(1);
                                     break;
-                                case JobProgressStage.DeliveringTargets:
+                                case JobProgressStage.Delivering:
                                     outputsTask?.StopTask();
                                     targetsTask = ctx.AddTask("Delivering to targets", true, Math.Max(1, p.Total));
                                     break;
-                                case JobProgressStage.Delivering:
+                                case JobProgressStage.TargetFinished:
                                     targetsTask?.Increment(1);
                                     break;
                             }

@@ -64,14 +64,14 @@ internal static class TargetEditor
     {
         switch (target.Type)
         {
-            case Target.TargetType.Folder:
+            case Target.TargetType.File:
                 if (string.IsNullOrWhiteSpace(target.Directory))
                 {
                     target.Directory = AnsiConsole.Ask<string>("Folder to copy output files to:");
                 }
                 break;
 
-            case Target.TargetType.Email:
+            case Target.TargetType.Mail:
                 if (string.IsNullOrWhiteSpace(target.SmtpHost))
                 {
                     target.SmtpHost = AnsiConsole.Ask<string>("SMTP host:");
@@ -86,7 +86,7 @@ internal static class TargetEditor
                 }
                 break;
 
-            case Target.TargetType.Rest:
+            case Target.TargetType.Webhook:
                 if (string.IsNullOrWhiteSpace(target.Url))
                 {
                     target.Url = AnsiConsole.Ask<string>("Webhook URL:");
@@ -128,12 +128,12 @@ internal static class TargetEditor
     /// </summary>
     public static void ClearOtherTypes(Target target)
     {
-        if (target.Type != Target.TargetType.Folder)
+        if (target.Type != Target.TargetType.File)
         {
             target.Directory = null;
         }
 
-        if (target.Type != Target.TargetType.Email)
+        if (target.Type != Target.TargetType.Mail)
         {
             target.SmtpHost = null;
             target.SmtpPort = null;
@@ -146,7 +146,7 @@ internal static class TargetEditor
             target.Subject = null;
         }
 
-        if (target.Type != Target.TargetType.Rest)
+        if (target.Type != Target.TargetType.Webhook)
         {
             target.Url = null;
             target.Method = null;

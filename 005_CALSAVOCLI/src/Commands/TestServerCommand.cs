@@ -1,6 +1,6 @@
 using CALSAVO.CLI.Settings;
 using CALSAVO.Core;
-using CALSAVO.Core.Models.Configuration.DatabaseServer;
+using static CALSAVO.Core.Models.Configuration.DatabaseServer;
 using CALSAVO.Core.Workspaces;
 
 using Spectre.Console;

@@ -1,6 +1,6 @@
-using CALSAVO.Core.Models.Configuration.DatabaseList;
-using CALSAVO.Core.Models.Configuration.DatabaseServer;
-using CALSAVO.Core.Models.Configuration.Target;
+using static CALSAVO.Core.Models.Configuration.DatabaseList;
+using static CALSAVO.Core.Models.Configuration.DatabaseServer;
+using static CALSAVO.Core.Models.Configuration.Target;
 
 using Spectre.Console;
 using Spectre.Console.Rendering;

@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 
-using CALSAVO.Core.Models.Configuration.Target;
+using static CALSAVO.Core.Models.Configuration.Target;
 
 using Spectre.Console;
 using Spectre.Console.Cli;
