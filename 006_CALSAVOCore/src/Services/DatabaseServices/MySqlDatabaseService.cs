@@ -16,16 +16,8 @@ public class MySqlDatabaseService(SecretResolver secrets) : IDatabaseService
     public async Task<IReadOnlyList<string>> GetDatabasesAsync(DatabaseServer server, CancellationToken cancellationToken)
     {
         await using var connection = new MySqlConnection(Builder(server).ConnectionString);
-        await connection.OpenAsync(cancellationToken);
-        await using var command = new MySqlCommand("SHOW DATABASES", connection);
-        var databases = new List<string>();
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        while (await reader.ReadAsync(cancellationToken))
-        {
-            var name = reader.GetString(0);
-            if (!SystemSchemas.Contains(name)) databases.Add(name);
-        }
-        return databases;
+        var databases = await QueryResults.ReadNamesAsync(connection, "SHOW DATABASES", cancellationToken);
+        return databases.Where(name => !SystemSchemas.Contains(name)).ToList();
     }
 
     public async Task<DataTable> QueryAsync(DatabaseServer server, string database, string sql, CancellationToken cancellationToken)

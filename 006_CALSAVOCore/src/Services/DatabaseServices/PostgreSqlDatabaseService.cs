@@ -15,13 +15,8 @@ public class PostgreSqlDatabaseService(SecretResolver secrets) : IDatabaseServic
         if (string.IsNullOrEmpty(builder.Database)) builder.Database = "postgres";
 
         await using var connection = new NpgsqlConnection(builder.ConnectionString);
-        await connection.OpenAsync(cancellationToken);
-        await using var command = new NpgsqlCommand(
-            "SELECT datname FROM pg_database WHERE NOT datistemplate AND datallowconn ORDER BY datname", connection);
-        var databases = new List<string>();
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        while (await reader.ReadAsync(cancellationToken)) databases.Add(reader.GetString(0));
-        return databases;
+        return await QueryResults.ReadNamesAsync(connection,
+            "SELECT datname FROM pg_database WHERE NOT datistemplate AND datallowconn ORDER BY datname", cancellationToken);
     }
 
     public async Task<DataTable> QueryAsync(DatabaseServer server, string database, string sql, CancellationToken cancellationToken)

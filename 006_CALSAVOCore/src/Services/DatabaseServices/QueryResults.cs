@@ -6,6 +6,18 @@ namespace CALSAVO.Core.Services.DatabaseServices;
 /// <summary>Reads the first result of a query into a DataTable, one column per field.</summary>
 internal static class QueryResults
 {
+    /// <summary>Opens the connection and reads the first column of the query's rows, such as the names of a server's databases.</summary>
+    public static async Task<List<string>> ReadNamesAsync(DbConnection connection, string sql, CancellationToken cancellationToken)
+    {
+        await connection.OpenAsync(cancellationToken);
+        await using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
+        var names = new List<string>();
+        while (await reader.ReadAsync(cancellationToken)) names.Add(reader.GetString(0));
+        return names;
+    }
+
     public static async Task<DataTable> ReadAsync(DbCommand command, CancellationToken cancellationToken)
     {
         await using var reader = await command.ExecuteReaderAsync(cancellationToken);
