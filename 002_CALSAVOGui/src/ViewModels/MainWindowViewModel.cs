@@ -44,12 +44,12 @@ public partial class MainWindowViewModel : ViewModelBase
 	{		
 		if (IsDarkTheme)
 		{
-			ThemeIcon = "??";
+			ThemeIcon = "🌙";
 			ThemeTooltip = "Switch to Light Theme";
 		}
 		else
 		{
-			ThemeIcon = "??";
+			ThemeIcon = "☀";
 			ThemeTooltip = "Switch to Dark Theme";
 		}
 	}

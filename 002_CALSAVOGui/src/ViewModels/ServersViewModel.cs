@@ -487,6 +487,10 @@ namespace CALSAVO.Gui.ViewModels
                     ? "No SQLite or .mdf database files in " + folder
                     : "Database files in " + folder + ". Choose the folder to query all of them, or a single file.";
             }
+            catch (Exception ex)
+            {
+                BrowseStatus = "Search failed: " + ex.Message;
+            }
             finally
             {
                 IsBrowsing = false;

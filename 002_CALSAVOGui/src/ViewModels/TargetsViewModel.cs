@@ -67,7 +67,7 @@ public partial class TargetsViewModel : ViewModelBase, INavigationAware
 
     [ObservableProperty] private string _smtpHost = string.Empty;
     [ObservableProperty] private decimal? _smtpPort = DefaultSmtpPort;
-    [ObservableProperty] private MailSecurity _security = MailSecurity.None;
+    [ObservableProperty] private MailSecurity _security = MailSecurity.Auto;
     [ObservableProperty] private string _userName = string.Empty;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasPlainSecrets))]
     private string _password = string.Empty;
@@ -183,7 +183,7 @@ public partial class TargetsViewModel : ViewModelBase, INavigationAware
 
         SmtpHost = target.SmtpHost ?? string.Empty;
         SmtpPort = target.SmtpPort ?? DefaultSmtpPort;
-        Security = target.Security ?? MailSecurity.None;
+        Security = target.Security ?? MailSecurity.Auto;
         UserName = target.UserName ?? string.Empty;
         Password = target.Password ?? string.Empty;
         From = target.From ?? string.Empty;
@@ -239,7 +239,7 @@ public partial class TargetsViewModel : ViewModelBase, INavigationAware
             case TargetType.Mail:
                 target.SmtpHost = TrimToNull(SmtpHost);
                 target.SmtpPort = SmtpPort is not null and not DefaultSmtpPort ? (int)SmtpPort.Value : null;
-                target.Security = Security == MailSecurity.None ? null : Security;
+                target.Security = Security == MailSecurity.Auto ? null : Security;
                 target.UserName = TrimToNull(UserName);
                 target.Password = TrimToNull(Password);
                 target.From = TrimToNull(From);
@@ -268,11 +268,13 @@ public partial class TargetsViewModel : ViewModelBase, INavigationAware
     }
 
     /// <summary>Parses the multi-line "Name: value" field into a dictionary, skipping lines
-    /// that don't contain a separator and blank lines.</summary>
+    /// that don't contain a separator and blank lines; a repeated name keeps its first value.</summary>
     private static Dictionary<string, string> ParseHeaders(string text) => text
         .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
         .Where(line => line.Contains(':'))
-        .ToDictionary(line => line[..line.IndexOf(':')].Trim(), line => line[(line.IndexOf(':') + 1)..].Trim());
+        .Select(line => KeyValuePair.Create(line[..line.IndexOf(':')].Trim(), line[(line.IndexOf(':') + 1)..].Trim()))
+        .DistinctBy(h => h.Key)
+        .ToDictionary();
 
     [RelayCommand]
     private void SaveTarget()
@@ -292,9 +294,17 @@ public partial class TargetsViewModel : ViewModelBase, INavigationAware
             return;
         }
 
-        if (Headers.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Any(line => !line.Contains(':')))
+        if (IsWebhook && Headers.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Any(line => !line.Contains(':')))
         {
             EditorError = "Write every header as \"Name: value\" on its own line";
+            return;
+        }
+
+        var twice = Headers.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Where(line => line.Contains(':')).GroupBy(line => line[..line.IndexOf(':')].Trim()).FirstOrDefault(g => g.Count() > 1);
+        if (IsWebhook && twice != null)
+        {
+            EditorError = $"Header \"{twice.Key}\" is written twice; write each header once";
             return;
         }
 
