@@ -19,20 +19,21 @@ namespace CALSAVO.Gui.Tests;
 [Collection("Environment")]
 public class PageTests
 {
-    /// <summary>A workspace made through the app, with a folder of two SQLite files saved as server "shops" on the Servers page.</summary>
-    private static (ServiceProvider Provider, string Workspace) Setup(TempEnvironment env)
+    /// <summary>A workspace made through the app, with a folder of two SQLite files (table items, 2 and 1 rows)
+    /// saved as server "shops" on the Servers page.</summary>
+    internal static (ServiceProvider Provider, string Workspace) Setup(TempEnvironment env)
     {
         var provider = Program.CreateServiceProvider();
         var workspace = Path.Combine(env.Root, "ws");
         provider.GetRequiredService<IWorkspaceService>().Create(workspace);
 
         var files = Directory.CreateDirectory(Path.Combine(env.Root, "dbs")).FullName;
-        foreach (var name in new[] { "shop_a", "shop_b" })
+        foreach (var (name, rows) in new[] { ("shop_a", 2), ("shop_b", 1) })
         {
             using var connection = new SqliteConnection($"Data Source={Path.Combine(files, name + ".db")};Pooling=false");
             connection.Open();
             using var command = connection.CreateCommand();
-            command.CommandText = "create table items(id int)";
+            command.CommandText = "create table items(id int); " + string.Concat(Enumerable.Range(1, rows).Select(i => $"insert into items values({i});"));
             command.ExecuteNonQuery();
         }
 

@@ -2,9 +2,7 @@ using Avalonia.Headless.XUnit;
 using CALSAVO.Core;
 using CALSAVO.Core.Models.Configuration;
 using CALSAVO.Gui.Models;
-using CALSAVO.Gui.Services;
 using CALSAVO.Gui.ViewModels;
-using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CALSAVO.Gui.Tests;
@@ -12,26 +10,13 @@ namespace CALSAVO.Gui.Tests;
 [Collection("Environment")]
 public class RunJobTests
 {
-    /// <summary>A workspace made through the app with two SQLite shop files, a list of both and job "items".</summary>
+    /// <summary>The workspace of <see cref="PageTests.Setup"/> with a list of both shop files and job "items".</summary>
     private static RunJobViewModel Setup(TempEnvironment env)
     {
-        var provider = Program.CreateServiceProvider();
-        var workspace = Path.Combine(env.Root, "ws");
-        provider.GetRequiredService<IWorkspaceService>().Create(workspace);
-
-        var files = Directory.CreateDirectory(Path.Combine(env.Root, "dbs")).FullName;
-        foreach (var (name, rows) in new[] { ("shop_a", 2), ("shop_b", 1) })
-        {
-            using var connection = new SqliteConnection($"Data Source={Path.Combine(files, name + ".db")};Pooling=false");
-            connection.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = "create table items(id int); " + string.Concat(Enumerable.Range(1, rows).Select(i => $"insert into items values({i});"));
-            command.ExecuteNonQuery();
-        }
+        var (provider, workspace) = PageTests.Setup(env);
         File.WriteAllText(Path.Combine(workspace, "queries", "items.sql"), "select id from items");
 
         var configuration = provider.GetRequiredService<CalsavoSession>().Configuration;
-        configuration.AddOrUpdateDatabaseServer(new DatabaseServer { Name = "shops", ServerType = DatabaseServer.DatabaseServerType.SQLITE_FOLDER, ConnectionString = files });
         configuration.AddOrUpdateDatabaseList(new DatabaseList { Name = "all", Server = "shops", Type = DatabaseList.FilterType.Regex, Filter = "shop_.*" });
         configuration.AddOrUpdateJob(new Job { Name = "items", QueryFilePath = "items.sql", DatabaseListNames = ["all"], Outputs = ["CSV"], Targets = ["output"] });
 

@@ -206,7 +206,7 @@ public partial class RunJobViewModel : ViewModelBase, INavigationAware
         var options = new JobRunOptions
         {
             OutputDirectory = string.IsNullOrWhiteSpace(OutputDirectory) ? null : OutputDirectory.Trim(),
-            MaxDegreeOfParallelism = Math.Clamp(MaxParallel, 1, 64),
+            MaxDegreeOfParallelism = MaxParallel,
             KeepData = true,
             AllowJobsWithoutTargets = true,
             ReviewBeforeDelivery = PreviewBeforeDeliver && job.Targets.Count > 0

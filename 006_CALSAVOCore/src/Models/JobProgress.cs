@@ -25,6 +25,4 @@ public class JobProgress
     public string? DatabaseName { get; init; }
     public int RowCount { get; init; }
     public Exception? Error { get; init; }
-    /// <summary>The output or target that finished.</summary>
-    public string? Name { get; init; }
 }

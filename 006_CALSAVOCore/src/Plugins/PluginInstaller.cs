@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Text.Json;
 
 namespace CALSAVO.Core.Plugins;
 
@@ -17,7 +16,7 @@ public class PluginInstaller(PluginCatalog catalog)
         using var zip = ZipFile.OpenRead(path);
         var entry = FindManifest(zip) ?? throw new InvalidDataException($"{Path.GetFileName(path)} holds no {PluginCatalog.MANIFEST_FILE}");
         using var stream = entry.Open();
-        return PluginCatalog.Check(JsonSerializer.Deserialize<PluginManifest>(stream, PluginCatalog.JSON_OPTIONS));
+        return PluginCatalog.ReadManifest(stream);
     }
 
     /// <summary>Copies the plugin into the plugins folder, replacing an installed plugin of the same name.</summary>

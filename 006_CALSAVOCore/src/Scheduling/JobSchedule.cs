@@ -46,11 +46,18 @@ public static class JobSchedule
     /// <param name="timeZone">The zone the schedule is read in; null is this computer's.</param>
     public static DateTimeOffset? GetNextOccurrence(string? schedule, DateTimeOffset from, TimeZoneInfo? timeZone = null)
     {
-        if (string.IsNullOrWhiteSpace(schedule) || Validate(schedule) is not null)
+        if (string.IsNullOrWhiteSpace(schedule))
         {
             return null;
         }
 
-        return Parse(schedule).GetNextOccurrence(from, timeZone ?? TimeZoneInfo.Local);
+        try
+        {
+            return Parse(schedule).GetNextOccurrence(from, timeZone ?? TimeZoneInfo.Local);
+        }
+        catch (FormatException)
+        {
+            return null;
+        }
     }
 }

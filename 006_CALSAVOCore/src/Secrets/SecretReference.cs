@@ -8,10 +8,12 @@ namespace CALSAVO.Core.Secrets;
 /// </summary>
 public static partial class SecretReference
 {
-    [GeneratedRegex(@"\{secret:([A-Za-z0-9][A-Za-z0-9._-]*)\}")]
+    private const string NAME = "[A-Za-z0-9][A-Za-z0-9._-]*";
+
+    [GeneratedRegex(@"\{secret:(" + NAME + @")\}")]
     internal static partial Regex Pattern();
 
-    [GeneratedRegex("^[A-Za-z0-9][A-Za-z0-9._-]*$")]
+    [GeneratedRegex("^" + NAME + "$")]
     private static partial Regex NamePattern();
 
     /// <summary>Letters, digits, '.', '_' and '-', starting with a letter or digit.</summary>

@@ -241,31 +241,27 @@ public class JobRunner(CalsavoSession session, DatabaseServiceRouter router, Tar
 
         foreach (var output in outputs)
         {
-            Exception? error = null;
             try
             {
                 var extension = OutputWriters.Extension(output);
+                var path = Path.Combine(runFolder, $"{baseName}_{stamp}.{extension ?? output.ToLowerInvariant()}");
                 if (extension is not null)
                 {
-                    var path = Path.Combine(runFolder, $"{baseName}_{stamp}.{extension}");
                     await OutputWriters.WriteAsync(output, data, job.Name, path, cancellationToken);
-                    files.Add(path);
                 }
                 else
                 {
                     var plugin = plugins.Outputs.FirstOrDefault(p => string.Equals(OutputNameOf(p), output, StringComparison.OrdinalIgnoreCase))
                         ?? throw new InvalidOperationException($"There is no output {output}; the outputs are {string.Join(", ", AvailableOutputNames)}.");
-                    var path = Path.Combine(runFolder, $"{baseName}_{stamp}.{output.ToLowerInvariant()}");
                     await PluginRunner.WriteOutputAsync(plugin, job, data, path, cancellationToken);
-                    files.Add(path);
                 }
+                files.Add(path);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                error = ex;
                 result.FailedOutputs.Add($"{output}: {ex.Message}");
             }
-            progress?.Report(new JobProgress { Stage = JobProgressStage.OutputFinished, Name = output, Error = error });
+            progress?.Report(new JobProgress { Stage = JobProgressStage.OutputFinished });
         }
         return files;
     }
@@ -307,7 +303,7 @@ public class JobRunner(CalsavoSession session, DatabaseServiceRouter router, Tar
                 delivered = new TargetResult { TargetName = name, Message = ex.Message };
             }
             result.TargetResults.Add(delivered);
-            progress?.Report(new JobProgress { Stage = JobProgressStage.TargetFinished, Name = name });
+            progress?.Report(new JobProgress { Stage = JobProgressStage.TargetFinished });
         }
     }
 }

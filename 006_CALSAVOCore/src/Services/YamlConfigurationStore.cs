@@ -19,7 +19,7 @@ public class YamlConfigurationStore(string workingDirectory) : IConfigurationSto
     public const string OUTPUT = "output";
 
     /// <summary>The built-in target: the workspace output folder. A targets/output.yaml overrides it.</summary>
-    public static Target OutputTarget => new()
+    private static Target OutputTarget => new()
     {
         Name = OUTPUT,
         Type = Target.TargetType.File,
@@ -37,49 +37,47 @@ public class YamlConfigurationStore(string workingDirectory) : IConfigurationSto
         .IgnoreUnmatchedProperties()
         .Build();
 
-    public string WorkingDirectory { get; } = workingDirectory;
-
     public void Init()
     {
         foreach (var folder in new[] { Workspace.MARKER, SERVERS, LISTS, JOBS, TARGETS, QUERIES, OUTPUT })
         {
-            Directory.CreateDirectory(Path.Combine(WorkingDirectory, folder));
+            Directory.CreateDirectory(Path.Combine(workingDirectory, folder));
         }
     }
 
-    public DatabaseServer[] GetAllDatabaseServers() => ReadAll(SERVERS, (DatabaseServer s) => s.Name, (s, n) => s.Name = n);
-    public DatabaseList[] GetAllDatabaseLists() => ReadAll(LISTS, (DatabaseList l) => l.Name, (l, n) => l.Name = n);
-    public Job[] GetAllJobs() => ReadAll(JOBS, (Job j) => j.Name, (j, n) => j.Name = n).Select(Complete).ToArray();
+    public DatabaseServer[] GetAllDatabaseServers() => ReadAll<DatabaseServer>(SERVERS);
+    public DatabaseList[] GetAllDatabaseLists() => ReadAll<DatabaseList>(LISTS);
+    public Job[] GetAllJobs() => ReadAll<Job>(JOBS).Select(Complete).ToArray();
 
     public Target[] GetAllTargets()
     {
-        var targets = ReadAll(TARGETS, (Target t) => t.Name, (t, n) => t.Name = n);
+        var targets = ReadAll<Target>(TARGETS);
         return targets.Any(t => string.Equals(t.Name, OUTPUT, StringComparison.OrdinalIgnoreCase))
             ? targets
             : targets.Append(OutputTarget).OrderBy(t => t.Name, StringComparer.OrdinalIgnoreCase).ToArray();
     }
 
-    public DatabaseServer GetDatabaseServer(string name) => Read(SERVERS, name, (DatabaseServer s) => s.Name, (s, n) => s.Name = n);
-    public DatabaseList GetDatabaseList(string name) => Read(LISTS, name, (DatabaseList l) => l.Name, (l, n) => l.Name = n);
-    public Job GetJob(string name) => Complete(Read(JOBS, name, (Job j) => j.Name, (j, n) => j.Name = n));
+    public DatabaseServer GetDatabaseServer(string name) => Read<DatabaseServer>(SERVERS, name);
+    public DatabaseList GetDatabaseList(string name) => Read<DatabaseList>(LISTS, name);
+    public Job GetJob(string name) => Complete(Read<Job>(JOBS, name));
 
     public Target GetTarget(string name) => name == OUTPUT && !File.Exists(ItemPath(TARGETS, name))
         ? OutputTarget
-        : Read(TARGETS, name, (Target t) => t.Name, (t, n) => t.Name = n);
+        : Read<Target>(TARGETS, name);
 
-    public void AddOrUpdateDatabaseServer(DatabaseServer server) => Write(SERVERS, server.Name, server);
-    public void AddOrUpdateDatabaseList(DatabaseList list) => Write(LISTS, list.Name, list);
-    public void AddOrUpdateJob(Job job) => Write(JOBS, job.Name, job);
-    public void AddOrUpdateTarget(Target target) => Write(TARGETS, target.Name, target);
+    public void AddOrUpdateDatabaseServer(DatabaseServer server) => Write(SERVERS, server);
+    public void AddOrUpdateDatabaseList(DatabaseList list) => Write(LISTS, list);
+    public void AddOrUpdateJob(Job job) => Write(JOBS, job);
+    public void AddOrUpdateTarget(Target target) => Write(TARGETS, target);
 
     public void DeleteDatabaseServer(string name) => Delete(SERVERS, name);
     public void DeleteDatabaseList(string name) => Delete(LISTS, name);
     public void DeleteJob(string name) => Delete(JOBS, name);
     public void DeleteTarget(string name) => Delete(TARGETS, name);
 
-    private string ItemPath(string folder, string name) => Path.Combine(WorkingDirectory, folder, name + ".yaml");
+    private string ItemPath(string folder, string name) => Path.Combine(workingDirectory, folder, name + ".yaml");
 
-    private T Read<T>(string folder, string name, Func<T, string> getName, Action<T, string> setName) where T : class, new()
+    private T Read<T>(string folder, string name) where T : class, IConfigurationItem, new()
     {
         string path = ItemPath(folder, name);
         if (!File.Exists(path))
@@ -87,25 +85,25 @@ public class YamlConfigurationStore(string workingDirectory) : IConfigurationSto
             throw new FileNotFoundException($"{Kind(folder)} \"{name}\" does not exist.", path);
         }
 
-        return Load(path, name, getName, setName);
+        return Load<T>(path, name);
     }
 
-    private static T Load<T>(string path, string name, Func<T, string> getName, Action<T, string> setName) where T : class, new()
+    private static T Load<T>(string path, string name) where T : class, IConfigurationItem, new()
     {
         T item = Deserializer.Deserialize<T>(File.ReadAllText(path)) ?? new T();
-        // The file name is the name, even when the file was renamed by hand; the file keeps its spelling
-        // where the file system ignores case.
-        if (!string.Equals(getName(item), name, StringComparison.OrdinalIgnoreCase))
+        // The file name is the name, even when the file was renamed by hand; the item keeps its own spelling
+        // only where the file system ignores case.
+        if (!Workspace.PathComparer.Equals(item.Name, name))
         {
-            setName(item, name);
+            item.Name = name;
         }
 
         return item;
     }
 
-    private T[] ReadAll<T>(string folder, Func<T, string> getName, Action<T, string> setName) where T : class, new()
+    private T[] ReadAll<T>(string folder) where T : class, IConfigurationItem, new()
     {
-        string directory = Path.Combine(WorkingDirectory, folder);
+        string directory = Path.Combine(workingDirectory, folder);
         if (!Directory.Exists(directory))
         {
             return [];
@@ -114,13 +112,13 @@ public class YamlConfigurationStore(string workingDirectory) : IConfigurationSto
         return Directory.EnumerateFiles(directory, "*.yaml")
             .Select(path => (Name: Path.GetFileNameWithoutExtension(path), Path: path))
             .OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
-            .Select(f => Load(f.Path, f.Name, getName, setName))
+            .Select(f => Load<T>(f.Path, f.Name))
             .ToArray();
     }
 
-    private void Write<T>(string folder, string name, T item)
+    private void Write(string folder, IConfigurationItem item)
     {
-        string path = ItemPath(folder, name);
+        string path = ItemPath(folder, item.Name);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, Serializer.Serialize(item));
     }

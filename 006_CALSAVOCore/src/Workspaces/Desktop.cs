@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using CALSAVO.Core.Secrets;
 
 namespace CALSAVO.Core.Workspaces;
 
@@ -17,13 +18,8 @@ public static class Desktop
     public static string? FindApp()
     {
         string file = OperatingSystem.IsWindows() ? APP_NAME + ".exe" : APP_NAME;
-        var folders = new[] { AppContext.BaseDirectory }
-            .Concat((Environment.GetEnvironmentVariable("PATH") ?? string.Empty)
-                .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
-
-        return folders
-            .Select(folder => Path.Combine(folder, file))
-            .FirstOrDefault(File.Exists);
+        string beside = Path.Combine(AppContext.BaseDirectory, file);
+        return File.Exists(beside) ? beside : MachineSecretStores.FindProgram(file);
     }
 
     /// <summary>Starts the desktop app on the workspace (or on its chooser when there is none) and leaves it running.</summary>

@@ -10,9 +10,6 @@ public static class RecentWorkspaces
 
     private static string FilePath => Path.Combine(Workspace.SettingsDirectory, "recent-workspaces.txt");
 
-    /// <summary>Paths are compared as the file system of this computer does.</summary>
-    private static StringComparer Comparer => OperatingSystem.IsLinux() ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase;
-
     public static IReadOnlyList<string> Get()
     {
         if (!File.Exists(FilePath))
@@ -23,7 +20,7 @@ public static class RecentWorkspaces
         return File.ReadAllLines(FilePath)
             .Select(line => line.Trim())
             .Where(line => line.Length > 0)
-            .Distinct(Comparer)
+            .Distinct(Workspace.PathComparer)
             .ToList();
     }
 
@@ -31,14 +28,14 @@ public static class RecentWorkspaces
     public static void Add(string path)
     {
         path = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
-        Save(Get().Where(p => !Comparer.Equals(p, path)).Prepend(path).Take(MAX_COUNT));
+        Save(Get().Where(p => !Workspace.PathComparer.Equals(p, path)).Prepend(path).Take(MAX_COUNT));
     }
 
     /// <summary>Takes the workspace off the list; the folder is kept.</summary>
     public static void Remove(string path)
     {
         var paths = Get();
-        var kept = paths.Where(p => !Comparer.Equals(p, path)).ToList();
+        var kept = paths.Where(p => !Workspace.PathComparer.Equals(p, path)).ToList();
         if (kept.Count != paths.Count)
         {
             Save(kept);

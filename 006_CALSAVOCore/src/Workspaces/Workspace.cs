@@ -15,6 +15,9 @@ public static class Workspace
     public static string ExamplePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "calsavo-workspace");
 
+    /// <summary>Paths are compared as the file system of this computer does.</summary>
+    internal static StringComparer PathComparer => OperatingSystem.IsLinux() ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase;
+
     public static bool IsWorkspace(string path) =>
         !string.IsNullOrWhiteSpace(path) && Directory.Exists(Path.Combine(path, MARKER));
 

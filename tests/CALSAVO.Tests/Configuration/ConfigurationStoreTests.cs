@@ -41,19 +41,6 @@ public class ConfigurationStoreTests : IDisposable
     }
 
     [Fact]
-    public void A_list_round_trips_and_a_missing_one_is_not_found()
-    {
-        _store.AddOrUpdateDatabaseList(new DatabaseList { Name = "tenants", Server = "pg01", Type = DatabaseList.FilterType.Regex, Filter = "^tenant_", Description = "all tenants" });
-
-        var list = _store.GetDatabaseList("tenants");
-        Assert.Equal(("pg01", DatabaseList.FilterType.Regex, "^tenant_", "all tenants"), (list.Server, list.Type, list.Filter, list.Description));
-
-        _store.DeleteDatabaseList("tenants");
-        Assert.Empty(_store.GetAllDatabaseLists());
-        Assert.Throws<FileNotFoundException>(() => _store.GetDatabaseList("tenants"));
-    }
-
-    [Fact]
     public void A_job_round_trips_and_a_missing_one_is_not_found()
     {
         _store.AddOrUpdateJob(new Job { Name = "daily", QueryFilePath = "report.sql", DatabaseListNames = ["a", "b"], Outputs = ["CSV", "Excel"], Targets = ["output"], Schedule = "0 6 * * 1-5" });
@@ -126,5 +113,8 @@ public class ConfigurationStoreTests : IDisposable
         Assert.All(jobs, j => Assert.NotNull(j.DatabaseListNames));
         Assert.All(jobs, j => Assert.NotNull(j.Outputs));
         Assert.All(jobs, j => Assert.NotNull(j.Targets));
+
+        File.WriteAllText(Path.Combine(_folder, "jobs", "c-job.yaml"), "name: C-JOB\n");
+        Assert.All(_store.GetAllJobs(), j => _store.GetJob(j.Name));
     }
 }

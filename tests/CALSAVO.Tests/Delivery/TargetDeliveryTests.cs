@@ -1,10 +1,10 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using CALSAVO.Core.Models.Configuration;
 using CALSAVO.Core.Plugins;
 using CALSAVO.Core.Secrets;
 using CALSAVO.Core.Targets;
+using CALSAVO.Tests.Running;
 using MimeKit;
 
 namespace CALSAVO.Tests.Delivery;
@@ -37,15 +37,6 @@ public class TargetDeliveryTests : IDisposable
         return new DeliveryRequest { WorkingDirectory = _folder, Job = new Job { Name = "sales report" }, Files = files, TotalRows = 42, DatabaseCount = 3, FailedCount = 1 };
     }
 
-    internal static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task File_target_copies_the_files_into_its_folder_relative_to_the_workspace()
     {
@@ -60,7 +51,7 @@ public class TargetDeliveryTests : IDisposable
     [Fact]
     public async Task Mail_target_sends_one_message_with_the_files_attached_and_the_subject_filled()
     {
-        var port = FreePort();
+        var port = RunningHosts.ClosedPort();
         var inbox = Directory.CreateDirectory(Path.Combine(_folder, "inbox")).FullName;
         var script = Path.Combine(_folder, "smtp.py");
         File.WriteAllText(script, """
@@ -109,7 +100,7 @@ public class TargetDeliveryTests : IDisposable
     public async Task Webhook_target_sends_one_request_per_file_with_the_headers_and_secrets_resolved()
     {
         Environment.SetEnvironmentVariable("CALSAVO_SECRET_HOOK_TOKEN", "s3cret");
-        var port = FreePort();
+        var port = RunningHosts.ClosedPort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -144,7 +135,7 @@ public class TargetDeliveryTests : IDisposable
     [Fact]
     public async Task Failures_come_back_as_a_message_instead_of_an_exception()
     {
-        var closed = FreePort();
+        var closed = RunningHosts.ClosedPort();
         var mail = new Target { Name = "mail", Type = Target.TargetType.Mail, SmtpHost = "127.0.0.1", SmtpPort = closed, From = "a@example.test", To = ["b@example.test"] };
         var hook = new Target { Name = "hook", Type = Target.TargetType.Webhook, Url = $"http://127.0.0.1:{closed}/" };
         var secretless = new Target { Name = "hook", Type = Target.TargetType.Webhook, Url = "http://127.0.0.1:9/", Headers = new() { ["X-Key"] = "{secret:calsavo-test-unset}" } };

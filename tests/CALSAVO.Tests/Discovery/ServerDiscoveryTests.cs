@@ -1,4 +1,5 @@
 using CALSAVO.Core.Services.Discovery;
+using CALSAVO.Tests.Running;
 using Microsoft.Data.Sqlite;
 using MySqlConnector;
 using Npgsql;
@@ -12,9 +13,6 @@ public class ServerDiscoveryTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    private static string Host(string variable) => Environment.GetEnvironmentVariable(variable)
-        ?? throw new InvalidOperationException(variable + " is not set: run the tests through .ci/run");
-
     [Fact]
     public async Task Searching_this_computer_finds_the_postgresql_and_mariadb_servers_with_type_and_version()
     {
@@ -23,7 +21,7 @@ public class ServerDiscoveryTests : IDisposable
         await foreach (var server in new ServerDiscovery().DiscoverAsync(new ServerDiscoveryOptions(), timeout.Token))
             found.Add(server);
 
-        await using var mariaDb = new MySqlConnection(Host("CALSAVO_TEST_MARIADB"));
+        await using var mariaDb = new MySqlConnection(RunningHosts.Get(RunningHosts.MARIADB));
         await mariaDb.OpenAsync();
         var mariaDbVersion = (string?)await new MySqlCommand("SELECT VERSION()", mariaDb).ExecuteScalarAsync();
         var mariaDbFound = Assert.Single(found, s => s.Source == "port 3306");
@@ -32,7 +30,7 @@ public class ServerDiscoveryTests : IDisposable
         Assert.Equal("127.0.0.1", mariaDbFound.Address);
         Assert.Equal("Server=127.0.0.1;User ID=root;Password={secret:mariadb-local}", mariaDbFound.ConnectionString);
 
-        await using var postgreSql = new NpgsqlConnection(Host("CALSAVO_TEST_POSTGRESQL") + ";Database=postgres");
+        await using var postgreSql = new NpgsqlConnection(RunningHosts.Get(RunningHosts.POSTGRESQL) + ";Database=postgres");
         await postgreSql.OpenAsync();
         var postgreSqlVersion = (string?)await new NpgsqlCommand("SHOW server_version", postgreSql).ExecuteScalarAsync();
         var postgreSqlFound = Assert.Single(found, s => s.Source == "port 5432");

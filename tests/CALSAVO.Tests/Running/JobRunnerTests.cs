@@ -194,6 +194,20 @@ public class JobRunnerTests : IDisposable
     }
 
     [Fact]
+    public async Task A_sqlite_column_whose_values_differ_in_type_keeps_each_value()
+    {
+        Sqlite("one.db", "ann", "bob");
+        Server("files", DatabaseServerType.SQLITE_FOLDER, Files);
+        List("files", "files", DatabaseList.FilterType.Regex, ".");
+        var job = Job("prices", ["files"], ["output"], $"SELECT CASE id WHEN 1 THEN 10 ELSE 9.99 END AS price FROM {_table} ORDER BY id", "CSV");
+
+        var result = await Runner().RunAsync(job, new JobRunOptions { KeepData = true });
+
+        // The first row is an integer; 9.99 must not become 10
+        Assert.Equal(new object[] { 10L, 9.99 }, result.Data!.Rows.Cast<DataRow>().Select(r => r["price"]));
+    }
+
+    [Fact]
     public async Task Cancelling_stops_the_run_in_the_running_query()
     {
         Server("pg", DatabaseServerType.POSTGRESQL, RunningHosts.Get(RunningHosts.POSTGRESQL));

@@ -2,6 +2,12 @@ using System.Text.RegularExpressions;
 
 namespace CALSAVO.Core.Models.Configuration;
 
+/// <summary>A server, list, job or target: its name is the name of its file.</summary>
+public interface IConfigurationItem
+{
+    string Name { get; set; }
+}
+
 /// <summary>The rule for the names of servers, lists, jobs and targets (they are file names too).</summary>
 public static partial class ConfigurationName
 {

@@ -1,7 +1,7 @@
 namespace CALSAVO.Core.Models.Configuration;
 
 /// <summary>The databases of one server that a job queries: a comma list of names or a regex.</summary>
-public class DatabaseList
+public class DatabaseList : IConfigurationItem
 {
     public enum FilterType { ExactMatch, Regex }
 

@@ -1,7 +1,7 @@
 namespace CALSAVO.Core.Models.Configuration;
 
 /// <summary>A database server (or a database file or folder) that jobs query.</summary>
-public class DatabaseServer
+public class DatabaseServer : IConfigurationItem
 {
     public enum DatabaseServerType
     {

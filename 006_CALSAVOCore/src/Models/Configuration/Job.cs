@@ -1,7 +1,7 @@
 namespace CALSAVO.Core.Models.Configuration;
 
 /// <summary>One query run on the databases of its lists, written to its outputs and delivered to its targets.</summary>
-public class Job
+public class Job : IConfigurationItem
 {
     public string Name { get; set; } = string.Empty;
     /// <summary>Relative to the workspace (or its queries folder), or rooted.</summary>

@@ -1,7 +1,7 @@
 namespace CALSAVO.Core.Models.Configuration;
 
 /// <summary>Where the files of a run are delivered: a folder, mail, a webhook or a plugin.</summary>
-public class Target
+public class Target : IConfigurationItem
 {
     public enum TargetType { File, Mail, Webhook, Plugin }
 

@@ -26,9 +26,7 @@ public class MySqlDatabaseService(SecretResolver secrets) : IDatabaseService
         builder.Database = database;
 
         await using var connection = new MySqlConnection(builder.ConnectionString);
-        await connection.OpenAsync(cancellationToken);
-        await using var command = new MySqlCommand(sql, connection);
-        return await QueryResults.ReadAsync(command, cancellationToken);
+        return await QueryResults.ReadAsync(connection, sql, cancellationToken);
     }
 
     private MySqlConnectionStringBuilder Builder(DatabaseServer server)

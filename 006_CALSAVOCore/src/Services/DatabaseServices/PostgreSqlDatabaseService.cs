@@ -25,9 +25,7 @@ public class PostgreSqlDatabaseService(SecretResolver secrets) : IDatabaseServic
         builder.Database = database;
 
         await using var connection = new NpgsqlConnection(builder.ConnectionString);
-        await connection.OpenAsync(cancellationToken);
-        await using var command = new NpgsqlCommand(sql, connection);
-        return await QueryResults.ReadAsync(command, cancellationToken);
+        return await QueryResults.ReadAsync(connection, sql, cancellationToken);
     }
 
     private NpgsqlConnectionStringBuilder Builder(DatabaseServer server)

@@ -8,18 +8,14 @@ internal static class QueryResults
 {
     /// <summary>Opens the connection and reads the first column of the query's rows, such as the names of a server's databases.</summary>
     public static async Task<List<string>> ReadNamesAsync(DbConnection connection, string sql, CancellationToken cancellationToken)
+        => (await ReadAsync(connection, sql, cancellationToken)).Rows.Cast<DataRow>().Select(row => (string)row[0]).ToList();
+
+    /// <summary>Opens the connection and runs the query.</summary>
+    public static async Task<DataTable> ReadAsync(DbConnection connection, string sql, CancellationToken cancellationToken)
     {
         await connection.OpenAsync(cancellationToken);
         await using var command = connection.CreateCommand();
         command.CommandText = sql;
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        var names = new List<string>();
-        while (await reader.ReadAsync(cancellationToken)) names.Add(reader.GetString(0));
-        return names;
-    }
-
-    public static async Task<DataTable> ReadAsync(DbCommand command, CancellationToken cancellationToken)
-    {
         await using var reader = await command.ExecuteReaderAsync(cancellationToken);
         var table = new DataTable();
         for (var i = 0; i < reader.FieldCount; i++)
@@ -31,12 +27,20 @@ internal static class QueryResults
             table.Columns.Add(unique, reader.GetFieldType(i));
         }
 
-        var values = new object[reader.FieldCount];
+        var rows = new List<object[]>();
         while (await reader.ReadAsync(cancellationToken))
         {
+            var values = new object[reader.FieldCount];
             reader.GetValues(values);
-            table.Rows.Add(values);
+            rows.Add(values);
         }
+
+        // SQLite types each value, not its column (the reader tells the first row's type): a column whose values differ in type holds objects
+        foreach (DataColumn column in table.Columns)
+        {
+            if (rows.Any(row => row[column.Ordinal] is not DBNull && row[column.Ordinal].GetType() != column.DataType)) column.DataType = typeof(object);
+        }
+        foreach (var values in rows) table.Rows.Add(values);
         return table;
     }
 }

@@ -21,9 +21,6 @@ public class SqliteDatabaseService(DatabaseFileScope scope) : IDatabaseService
         };
 
         await using var connection = new SqliteConnection(builder.ConnectionString);
-        await connection.OpenAsync(cancellationToken);
-        await using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        return await QueryResults.ReadAsync(command, cancellationToken);
+        return await QueryResults.ReadAsync(connection, sql, cancellationToken);
     }
 }
