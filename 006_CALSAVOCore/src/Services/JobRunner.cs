@@ -65,15 +65,12 @@ public class JobRunner(CalsavoSession session, DatabaseServiceRouter router, Tar
                 if (!deliver)
                 {
                     result.DeliveryDiscarded = true;
-                    Directory.Delete(runFolder, true);
                     result.Duration = stopwatch.Elapsed;
                     return result;
                 }
             }
 
-            result.OutputFiles.AddRange(string.IsNullOrWhiteSpace(options.OutputDirectory)
-                ? files
-                : CopyFiles(files, options.OutputDirectory, result));
+            if (!string.IsNullOrWhiteSpace(options.OutputDirectory)) result.OutputFiles.AddRange(CopyFiles(files, options.OutputDirectory, result));
 
             if (!result.ScreenOnly)
             {
@@ -88,13 +85,16 @@ public class JobRunner(CalsavoSession session, DatabaseServiceRouter router, Tar
                 }, result, progress, cancellationToken);
             }
 
-            // The copies are the files of the run now
-            if (!string.IsNullOrWhiteSpace(options.OutputDirectory) || files.Count == 0) Directory.Delete(runFolder, true);
+            // Without an output directory, the files that stay are the copies in the workspace output folder
+            if (string.IsNullOrWhiteSpace(options.OutputDirectory)
+                && result.TargetResults.Any(t => t.Succeeded && string.Equals(t.TargetName, YamlConfigurationStore.OUTPUT, StringComparison.OrdinalIgnoreCase)))
+            {
+                result.OutputFiles.AddRange(files.Select(f => Path.Combine(Path.GetFullPath(Path.Combine(workingDirectory, YamlConfigurationStore.OUTPUT)), Path.GetFileName(f))));
+            }
         }
-        catch
+        finally
         {
-            if (Directory.Exists(runFolder)) Directory.Delete(runFolder, true);
-            throw;
+            Directory.Delete(runFolder, true);
         }
 
         result.Duration = stopwatch.Elapsed;

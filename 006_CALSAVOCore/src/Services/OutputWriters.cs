@@ -43,6 +43,8 @@ public static class OutputWriters
         null or DBNull => string.Empty,
         DateTime d => d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture),
         DateTimeOffset d => d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFFzzz", CultureInfo.InvariantCulture),
+        DateOnly d => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+        TimeOnly t => t.ToString("HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture),
         byte[] bytes => "0x" + Convert.ToHexString(bytes),
         IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
         _ => value.ToString() ?? string.Empty
@@ -152,7 +154,9 @@ public static class OutputWriters
         bool b => b,
         string s => s,
         DateTime d => d,
+        DateOnly d => d.ToDateTime(TimeOnly.MinValue),
         TimeSpan t => t,
+        TimeOnly t => t.ToTimeSpan(),
         sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal
             => Convert.ToDouble(value, CultureInfo.InvariantCulture),
         _ => Format(value)

@@ -25,7 +25,7 @@ namespace CALSAVO.Tests.Running;
 [Collection("Environment")]
 public class JobRunnerTests : IDisposable
 {
-    private static readonly string[] Variables = ["CALSAVO_LICENSE_FILE", "XDG_CONFIG_HOME", "CALSAVO_SECRET_PG_REPORT"];
+    private static readonly string[] Variables = ["CALSAVO_LICENSE_FILE", "XDG_CONFIG_HOME", "CALSAVO_SECRET_PG_REPORT", "TMPDIR"];
 
     private readonly string _folder = Directory.CreateTempSubdirectory("calsavo-running-").FullName;
     private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
@@ -129,8 +129,8 @@ public class JobRunnerTests : IDisposable
 
         using var services = new ServiceCollection().AddCalsavoCore().BuildServiceProvider();
         services.GetRequiredService<CalsavoContext>().WorkingDirectory = _workspace;
-        var copies = Path.Combine(_folder, "copies");
-        var result = await services.GetRequiredService<JobRunner>().RunAsync(job, new JobRunOptions { KeepData = true, OutputDirectory = copies });
+        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(_folder, "temp")).FullName);
+        var result = await services.GetRequiredService<JobRunner>().RunAsync(job, new JobRunOptions { KeepData = true });
 
         Assert.True(result.Succeeded, string.Join("; ", result.DatabaseResults.Select(r => r.Exception?.Message)
             .Concat(result.FailedOutputs).Concat(result.TargetResults.Select(t => t.Message))));
@@ -139,13 +139,13 @@ public class JobRunnerTests : IDisposable
             result.Data.Rows.Cast<DataRow>().Select(r => $"{r["_Server"]}/{r["_Database"]}/{r["name"]}"));
         Assert.Equal(6, result.TotalRows);
 
-        // Copies in the output directory, the same files delivered to the workspace's output folder
+        // The files shown are the ones delivered to the workspace's output folder; nothing stays in the temp folder
         var files = result.OutputFiles.ToDictionary(f => Path.GetExtension(f));
         Assert.Equal([".csv", ".json", ".html", ".xlsx"], files.Keys);
-        Assert.All(files.Values, f => Assert.Equal(copies, Path.GetDirectoryName(f)));
         Assert.All(files.Values, f => Assert.StartsWith("report_", Path.GetFileName(f)));
         Assert.True(Assert.Single(result.TargetResults).Succeeded);
-        Assert.Equal(files.Values.Select(Path.GetFileName).Order(), Delivered.Select(Path.GetFileName).Order());
+        Assert.Equal(Delivered.Order(), files.Values.Order());
+        Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(_folder, "temp")));
 
         var csv = File.ReadAllLines(files[".csv"]);
         Assert.Equal(["_Server,_Database,id,name", "files,one.db,1,ann"], csv[..2]);
@@ -208,6 +208,50 @@ public class JobRunnerTests : IDisposable
     }
 
     [Fact]
+    public async Task Postgresql_dates_and_times_are_written_as_iso_text_and_excel_date_and_time_cells()
+    {
+        Server("pg", DatabaseServerType.POSTGRESQL, RunningHosts.Get(RunningHosts.POSTGRESQL));
+        List("pg", "pg", DatabaseList.FilterType.ExactMatch, "calsavo_a");
+        var job = Job("dates", ["pg"], ["output"], "SELECT DATE '2026-01-05' AS d, TIME '10:30:45' AS t, TIME '10:30:45.5' AS f", "CSV", "Excel");
+
+        var result = await Runner().RunAsync(job, new JobRunOptions());
+
+        Assert.Equal("pg,calsavo_a,2026-01-05,10:30:45,10:30:45.5", File.ReadAllLines(result.OutputFiles.Single(f => f.EndsWith(".csv")))[1]);
+        using var workbook = new XLWorkbook(result.OutputFiles.Single(f => f.EndsWith(".xlsx")));
+        var row = workbook.Worksheets.Single().Row(2);
+        Assert.Equal(new DateTime(2026, 1, 5), row.Cell(3).GetDateTime());
+        Assert.Equal(new TimeSpan(10, 30, 45), row.Cell(4).GetTimeSpan());
+    }
+
+    [Fact]
+    public async Task A_postgresql_void_column_gives_empty_values()
+    {
+        Server("pg", DatabaseServerType.POSTGRESQL, RunningHosts.Get(RunningHosts.POSTGRESQL));
+        List("pg", "pg", DatabaseList.FilterType.ExactMatch, "calsavo_a");
+
+        var result = await Runner().RunAsync(Job("void", ["pg"], ["output"], "SELECT pg_sleep(0) AS s, 1 AS x", "CSV"), new JobRunOptions { KeepData = true });
+
+        Assert.True(result.Succeeded, result.DatabaseResults.Single().Exception?.Message);
+        var row = Assert.Single(result.Data!.Rows.Cast<DataRow>());
+        Assert.Equal(DBNull.Value, row["s"]);
+        Assert.Equal(1, row["x"]);
+    }
+
+    [Fact]
+    public async Task A_sqlite_folder_leaves_out_files_that_are_not_sqlite_databases()
+    {
+        Sqlite("one.db", "ann");
+        File.WriteAllText(Path.Combine(Files, "Thumbs.db"), "not a database");
+        Server("files", DatabaseServerType.SQLITE_FOLDER, Files);
+        List("files", "files", DatabaseList.FilterType.Regex, ".");
+
+        var result = await Runner().RunAsync(Job("thumbs", ["files"], ["output"], null, "CSV"), new JobRunOptions());
+
+        Assert.True(result.Succeeded);
+        Assert.Equal("one.db", Assert.Single(result.DatabaseResults).DatabaseName);
+    }
+
+    [Fact]
     public async Task Cancelling_stops_the_run_in_the_running_query()
     {
         Server("pg", DatabaseServerType.POSTGRESQL, RunningHosts.Get(RunningHosts.POSTGRESQL));
@@ -260,6 +304,7 @@ public class JobRunnerTests : IDisposable
         var screen = await runner.RunAsync(screenJob, new JobRunOptions { AllowJobsWithoutTargets = true });
         Assert.True(screen.ScreenOnly);
         Assert.Empty(screen.TargetResults);
+        Assert.Empty(screen.OutputFiles);
 
         var reviewed = -1;
         var discarded = await runner.RunAsync(Job("review", ["files"], ["output"], null, "CSV"), new JobRunOptions

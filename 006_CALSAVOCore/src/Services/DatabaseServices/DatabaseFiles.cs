@@ -1,3 +1,5 @@
+using System.Text;
+
 namespace CALSAVO.Core.Services.DatabaseServices;
 
 /// <summary>Whether a file server type is one file, the files of a folder, or of its subfolders too.</summary>
@@ -9,6 +11,8 @@ public enum DatabaseFileScope { File, Folder, FolderRecursive }
 /// </summary>
 internal static class DatabaseFiles
 {
+    private static readonly byte[] SqliteHeader = Encoding.ASCII.GetBytes("SQLite format 3\0");
+
     public static IReadOnlyList<string> List(string path, DatabaseFileScope scope, params string[] extensions)
     {
         if (scope == DatabaseFileScope.File)
@@ -29,4 +33,19 @@ internal static class DatabaseFiles
     /// <summary>The file of one database listed by <see cref="List"/>.</summary>
     public static string PathOf(string path, DatabaseFileScope scope, string database)
         => Path.GetFullPath(scope == DatabaseFileScope.File ? path : Path.Combine(path, database));
+
+    /// <summary>An empty file (a new database) or one that starts with the SQLite header; unreadable files count.</summary>
+    public static bool IsSqlite(string path)
+    {
+        try
+        {
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            var start = new byte[SqliteHeader.Length];
+            return stream.Length == 0 || stream.ReadAtLeast(start, start.Length, throwOnEndOfStream: false) == start.Length && start.AsSpan().SequenceEqual(SqliteHeader);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return true;
+        }
+    }
 }

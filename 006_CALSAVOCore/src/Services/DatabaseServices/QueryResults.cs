@@ -38,7 +38,7 @@ internal static class QueryResults
         // SQLite types each value, not its column (the reader tells the first row's type): a column whose values differ in type holds objects
         foreach (DataColumn column in table.Columns)
         {
-            if (rows.Any(row => row[column.Ordinal] is not DBNull && row[column.Ordinal].GetType() != column.DataType)) column.DataType = typeof(object);
+            if (rows.Any(row => row[column.Ordinal] is not (null or DBNull) && row[column.Ordinal].GetType() != column.DataType)) column.DataType = typeof(object);
         }
         foreach (var values in rows) table.Rows.Add(values);
         return table;

@@ -4,11 +4,12 @@ using Microsoft.Data.Sqlite;
 
 namespace CALSAVO.Core.Services.DatabaseServices;
 
-/// <summary>SQLite: one file, or every .db, .sqlite and .sqlite3 file of a folder (and its subfolders).</summary>
+/// <summary>SQLite: one file, or every SQLite .db, .sqlite and .sqlite3 file of a folder (and its subfolders).</summary>
 public class SqliteDatabaseService(DatabaseFileScope scope) : IDatabaseService
 {
     public Task<IReadOnlyList<string>> GetDatabasesAsync(DatabaseServer server, CancellationToken cancellationToken)
-        => Task.FromResult(DatabaseFiles.List(server.ConnectionString, scope, ".db", ".sqlite", ".sqlite3"));
+        => Task.FromResult<IReadOnlyList<string>>(DatabaseFiles.List(server.ConnectionString, scope, ".db", ".sqlite", ".sqlite3")
+            .Where(database => scope == DatabaseFileScope.File || DatabaseFiles.IsSqlite(DatabaseFiles.PathOf(server.ConnectionString, scope, database))).ToList());
 
     public async Task<DataTable> QueryAsync(DatabaseServer server, string database, string sql, CancellationToken cancellationToken)
     {

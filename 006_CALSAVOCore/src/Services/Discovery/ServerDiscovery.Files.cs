@@ -1,13 +1,11 @@
-using System.Text;
 using CALSAVO.Core.Models.Configuration;
+using CALSAVO.Core.Services.DatabaseServices;
 using static CALSAVO.Core.Models.Configuration.DatabaseServer;
 
 namespace CALSAVO.Core.Services.Discovery;
 
 public partial class ServerDiscovery
 {
-    private static readonly byte[] SqliteHeader = Encoding.ASCII.GetBytes("SQLite format 3\0");
-
     /// <summary>
     /// The SQLite (.db, .sqlite, .sqlite3) and SQL Server (.mdf) files in a folder and its subfolders,
     /// at most <paramref name="limit"/> of them; folders that may not be read are skipped. For each kind
@@ -53,24 +51,9 @@ public partial class ServerDiscovery
     private static DatabaseServerType? FileType(string path) => Path.GetExtension(path).ToLowerInvariant() switch
     {
         ".mdf" => DatabaseServerType.MSSQL_LOCALDB_FILE,
-        ".db" or ".sqlite" or ".sqlite3" when IsSqlite(path) => DatabaseServerType.SQLITE_FILE,
+        ".db" or ".sqlite" or ".sqlite3" when DatabaseFiles.IsSqlite(path) => DatabaseServerType.SQLITE_FILE,
         _ => null
     };
-
-    /// <summary>An empty file (a new database) or one that starts with the SQLite header; unreadable files count.</summary>
-    private static bool IsSqlite(string path)
-    {
-        try
-        {
-            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            var start = new byte[SqliteHeader.Length];
-            return stream.Length == 0 || stream.ReadAtLeast(start, start.Length, throwOnEndOfStream: false) == start.Length && start.AsSpan().SequenceEqual(SqliteHeader);
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-            return true;
-        }
-    }
 
     private static DiscoveredServer FileServer(DatabaseServerType type, string path, string folder) => new()
     {
