@@ -1,6 +1,7 @@
 using Avalonia.Headless.XUnit;
 using CALSAVO.Core;
 using CALSAVO.Core.Models.Configuration;
+using CALSAVO.Core.Services;
 using CALSAVO.Gui.Models;
 using CALSAVO.Gui.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
@@ -40,6 +41,24 @@ public class RunJobTests
         Assert.Equal(3, page.ResultTable!.Rows.Count);
         Assert.True(Assert.Single(page.TargetResults).Succeeded);
         Assert.Single(Directory.GetFiles(Path.Combine(env.Root, "ws", "output"), "items_*.csv"));
+    }
+
+    [AvaloniaFact]
+    public async Task A_list_that_cannot_be_read_is_a_failed_row_with_its_message()
+    {
+        using var env = new TempEnvironment();
+        var page = Setup(env);
+        var configuration = new YamlConfigurationStore(Path.Combine(env.Root, "ws"));
+        configuration.AddOrUpdateDatabaseServer(new DatabaseServer { Name = "locked", ServerType = DatabaseServer.DatabaseServerType.POSTGRESQL, ConnectionString = "Host=127.0.0.1;Password={secret:gui-test-missing}" });
+        configuration.AddOrUpdateDatabaseList(new DatabaseList { Name = "mydbs", Server = "locked", Type = DatabaseList.FilterType.Regex, Filter = "." });
+        page.SelectedJob!.DatabaseListNames.Add("mydbs");
+
+        await page.RunJobCommand.ExecuteAsync(null);
+
+        var failed = Assert.Single(page.DatabaseItems, d => d.Status == DatabaseRunStatus.Failed);
+        Assert.Equal("(list mydbs)", failed.DatabaseName);
+        Assert.Contains("gui-test-missing", failed.Error);
+        Assert.Contains("1 failed", page.StatusText);
     }
 
     [AvaloniaFact]

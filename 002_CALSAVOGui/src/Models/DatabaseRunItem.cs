@@ -33,6 +33,7 @@ public partial class DatabaseRunItem(string serverName, string databaseName) : O
     {
         DatabaseRunStatus.Running => "Running...",
         DatabaseRunStatus.Succeeded => "Done",
+        DatabaseRunStatus.Cancelled => "Cancelled",
         _ => "Failed",
     };
 

@@ -4,5 +4,6 @@ public enum DatabaseRunStatus
 {
     Running,
     Succeeded,
-    Failed
+    Failed,
+    Cancelled
 }

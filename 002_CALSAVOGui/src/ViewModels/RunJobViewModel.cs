@@ -233,6 +233,8 @@ public partial class RunJobViewModel : ViewModelBase, INavigationAware
         {
             StatusText = "Job cancelled";
             IsWarning = true;
+            foreach (var item in DatabaseItems.Where(i => i.Status == DatabaseRunStatus.Running))
+                item.Status = DatabaseRunStatus.Cancelled;
         }
         catch (LicenseException ex)
         {
@@ -338,6 +340,9 @@ public partial class RunJobViewModel : ViewModelBase, INavigationAware
 
     private void ShowResult(JobRunResult result)
     {
+        // A list that could not be read has a failed result but no progress of its own
+        foreach (var failedList in result.DatabaseResults.Where(r => r.Exception != null && !DatabaseItems.Any(i => i.DatabaseName == r.DatabaseName && i.ServerName == (r.ServerName ?? string.Empty))))
+            DatabaseItems.Add(new DatabaseRunItem(failedList.ServerName ?? string.Empty, failedList.DatabaseName) { Status = DatabaseRunStatus.Failed, Error = failedList.Exception!.Message });
         foreach (var warning in result.Warnings)
             Warnings.Add(warning);
         foreach (var output in result.FailedOutputs)
