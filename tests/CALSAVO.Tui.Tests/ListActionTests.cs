@@ -22,4 +22,11 @@ public class ListActionTests
         Assert.Equal(("open", null), Pick(["/a", "/b"], Ui.Key(ConsoleKey.DownArrow), Ui.Key('o')));
         Assert.Equal(("remove", "/b"), Pick(["/a", "/b"], Ui.Key(ConsoleKey.DownArrow), Ui.Key('r')));
     }
+
+    [Fact]
+    public void A_highlighted_row_with_square_brackets_is_drawn_as_text()
+    {
+        Input.Push([Ui.Key('o')]);
+        Assert.Equal(("open", null), Views.List("Database lists", new ListState(), ["Filter"], ["^app[12]"], s => [Ui.Escape(s)], ACTIONS));
+    }
 }

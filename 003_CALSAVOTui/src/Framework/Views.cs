@@ -64,7 +64,7 @@ internal static class Views
                     string marker = selected ? Ui.Clickable('›', 1000, openOnEnter ? new[] { Ui.Key(ConsoleKey.Enter) } : Array.Empty<ConsoleKeyInfo>()) : Ui.Clickable(' ', 1000, Ui.Move(state.Index, i));
                     var row = new List<IRenderable> { new Markup(selected ? $"[{Ui.ACCENT}]{marker}[/]" : marker) };
                     row.AddRange(cells(items[i]).Select(c => selected
-                        ? (IRenderable)new Markup(Markup.Remove(c), Ui.Selected)
+                        ? (IRenderable)new Markup(Markup.Escape(Markup.Remove(c)), Ui.Selected)
                         : new Markup(c)));
                     grid.AddRow(row);
                 }
@@ -168,7 +168,7 @@ internal static class Views
             {
                 string marker = Ui.Clickable(' ', 1000, i == current ? new[] { Ui.Key(ConsoleKey.Enter) } : Ui.Move(current, i).Append(Ui.Key(ConsoleKey.Enter)).ToArray());
                 lines.Add(i == current
-                    ? new Markup($"{marker}› {Markup.Remove(labels[i])} ", Ui.Selected)
+                    ? new Markup($"{marker}› {Markup.Escape(Markup.Remove(labels[i]))} ", Ui.Selected)
                     : new Markup($"{marker}  {labels[i]}") as IRenderable);
             }
 
