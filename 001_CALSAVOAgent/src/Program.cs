@@ -71,6 +71,8 @@ public class Program
         configure?.Invoke(builder.Services);
 
         var built = builder.Build();
+        // Disposing the host writes out the console logger's queue, so the reason is printed before the exit
+        int Refused() { built.Dispose(); return 2; }
 
         var logger = built.Services.GetRequiredService<ILogger<Program>>();
         var options = built.Services.GetRequiredService<IOptions<AgentOptions>>().Value;
@@ -78,18 +80,18 @@ public class Program
         if (string.IsNullOrWhiteSpace(options.Workspace))
         {
             logger.LogCritical("Workspace is not configured. Set Agent:Workspace in appsettings.json, Agent__Workspace environment variable or start with --workspace <path>");
-            return 2;
+            return Refused();
         }
 
         if (!string.IsNullOrWhiteSpace(options.TimeZone) && TimeZoneInfo.TryFindSystemTimeZoneById(options.TimeZone, out _) == false)
         {
             logger.LogCritical("Time zone \"{TimeZone}\" from Agent:TimeZone was not found", options.TimeZone);
-            return 2;
+            return Refused();
         }
         if (options.RefreshInterval <= TimeSpan.Zero)
         {
             logger.LogCritical("Agent:RefreshInterval must be positive");
-            return 2;
+            return Refused();
         }
 
         host = built;
