@@ -14,10 +14,8 @@ namespace CALSAVO.Agent.Tests;
 [Collection("Environment")]
 public class JobSchedulerServiceTests : IDisposable
 {
-    private static readonly string[] Variables = ["CALSAVO_LICENSE_FILE", "XDG_CONFIG_HOME"];
-
     private readonly string _folder = Directory.CreateTempSubdirectory("calsavo-agent-").FullName;
-    private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
+    private readonly EnvironmentVariables _environment = new();
     private readonly FakeTimeProvider _time = new(new DateTimeOffset(2026, 1, 5, 8, 0, 0, TimeSpan.Zero));
     private readonly LogSink _log = new();
     private readonly string _workspace;
@@ -26,8 +24,8 @@ public class JobSchedulerServiceTests : IDisposable
 
     public JobSchedulerServiceTests()
     {
-        Environment.SetEnvironmentVariable("CALSAVO_LICENSE_FILE", Path.Combine(_folder, "license.json"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_folder, "config"));
+        _environment.Set("CALSAVO_LICENSE_FILE", Path.Combine(_folder, "license.json"));
+        _environment.Set("XDG_CONFIG_HOME", Path.Combine(_folder, "config"));
         _workspace = Path.Combine(_folder, "workspace");
         _store = new CalsavoSession(new CalsavoContext { WorkingDirectory = _workspace }).Configuration;
         _store.Init();
@@ -55,7 +53,7 @@ public class JobSchedulerServiceTests : IDisposable
     {
         _host?.StopAsync().GetAwaiter().GetResult();
         _host?.Dispose();
-        foreach (var (variable, value) in _saved) Environment.SetEnvironmentVariable(variable, value);
+        _environment.Dispose();
         Directory.Delete(_folder, true);
     }
 

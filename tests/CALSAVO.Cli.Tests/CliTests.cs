@@ -17,10 +17,7 @@ public class EnvironmentCollection;
 [Collection("Environment")]
 public sealed class CliTests : IDisposable
 {
-    private static readonly string[] VARIABLES =
-        ["CALSAVO_LICENSE_FILE", "CALSAVO_LICENSE_SERVER", "XDG_CONFIG_HOME", "DBUS_SESSION_BUS_ADDRESS", "CALSAVO_SECRET_CLI_PG"];
-
-    private readonly Dictionary<string, string?> _saved = VARIABLES.ToDictionary(v => v, Environment.GetEnvironmentVariable);
+    private readonly EnvironmentVariables _environment = new();
     private readonly string _directory = Environment.CurrentDirectory;
     private readonly IAnsiConsole _console = AnsiConsole.Console;
     private readonly string _root = Directory.CreateTempSubdirectory("calsavo-cli-").FullName;
@@ -29,16 +26,16 @@ public sealed class CliTests : IDisposable
     public CliTests()
     {
         Directory.CreateDirectory(Ws);
-        Environment.SetEnvironmentVariable("CALSAVO_LICENSE_FILE", Path.Combine(_root, "license.json"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
-        Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", null); // no credential store: the same answers everywhere
+        _environment.Set("CALSAVO_LICENSE_FILE", Path.Combine(_root, "license.json"));
+        _environment.Set("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
+        _environment.Set("DBUS_SESSION_BUS_ADDRESS", null); // no credential store: the same answers everywhere
     }
 
     public void Dispose()
     {
         Environment.CurrentDirectory = _directory;
         AnsiConsole.Console = _console;
-        foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
+        _environment.Dispose();
         Directory.Delete(_root, true);
     }
 
@@ -213,7 +210,7 @@ public sealed class CliTests : IDisposable
         // CI's loopback PostgreSQL, with the password from a secret in the environment
         var postgres = Environment.GetEnvironmentVariable("CALSAVO_TEST_POSTGRESQL");
         if (postgres is null) return;
-        Environment.SetEnvironmentVariable("CALSAVO_SECRET_CLI_PG", new Npgsql.NpgsqlConnectionStringBuilder(postgres).Password);
+        _environment.Set("CALSAVO_SECRET_CLI_PG", new Npgsql.NpgsqlConnectionStringBuilder(postgres).Password);
         var withSecret = new Npgsql.NpgsqlConnectionStringBuilder(postgres) { Password = "{secret:cli-pg}" }.ConnectionString;
         Assert.Equal(0, Run("add", "server", "pg", "--server-type", "POSTGRESQL", "--connection-string", withSecret, "--description", "pg").Code);
         Assert.Contains("Connected to pg", Run("test", "server", "pg").Output);
@@ -242,7 +239,7 @@ public sealed class CliTests : IDisposable
         try
         {
             var url = server.StandardOutput.ReadLine()!.Split(' ').First(w => w.StartsWith("http://"));
-            Environment.SetEnvironmentVariable("CALSAVO_LICENSE_SERVER", url);
+            _environment.Set("CALSAVO_LICENSE_SERVER", url);
 
             var activate = Run("license", "activate", "CALSAVO-ABCDE-FGHJK-LMNPQ-RSTUV");
             Assert.Equal(1, activate.Code);
@@ -281,7 +278,7 @@ public sealed class CliTests : IDisposable
         var missing = Run("secret", "list");
         Assert.Equal(1, missing.Code);
         Assert.Contains("Missing", missing.Output);
-        Environment.SetEnvironmentVariable("CALSAVO_SECRET_CLI_PG", "pw");
+        _environment.Set("CALSAVO_SECRET_CLI_PG", "pw");
         Assert.Equal(0, Run("secret", "list").Code);
 
         Assert.Contains("CALSAVO_SECRET_CLI_PG instead", Run("secret", "set", "cli-pg").Output);

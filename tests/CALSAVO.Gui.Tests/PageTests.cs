@@ -166,7 +166,7 @@ public class PageTests
     }
 
     [AvaloniaFact]
-    public void Targets_page_refuses_a_header_given_twice_and_ignores_the_hidden_headers_box_of_other_types()
+    public void Targets_page_ignores_the_hidden_headers_box_of_other_types()
     {
         using var env = new TempEnvironment();
         var (provider, _) = Setup(env);
@@ -176,10 +176,6 @@ public class PageTests
         targets.TargetName = "hook";
         targets.SelectedType = Target.TargetType.Webhook;
         targets.Url = "http://127.0.0.1:9/";
-        targets.Headers = "X-Team: one\nX-Team: two";
-        targets.SaveTargetCommand.Execute(null);
-        Assert.Contains("X-Team", targets.EditorError);
-
         targets.Headers = "not a header";
         targets.SelectedType = Target.TargetType.File;
         targets.Directory = "out";

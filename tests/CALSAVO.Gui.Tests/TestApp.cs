@@ -18,18 +18,19 @@ public class EnvironmentCollection;
 /// <summary>A temp folder with its own license file (evaluation) and settings folder.</summary>
 public sealed class TempEnvironment : IDisposable
 {
+    private readonly EnvironmentVariables _environment = new();
+
     public string Root { get; } = Directory.CreateTempSubdirectory("calsavo-gui-").FullName;
 
     public TempEnvironment()
     {
-        Environment.SetEnvironmentVariable("CALSAVO_LICENSE_FILE", Path.Combine(Root, "license.json"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        _environment.Set("CALSAVO_LICENSE_FILE", Path.Combine(Root, "license.json"));
+        _environment.Set("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
     }
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("CALSAVO_LICENSE_FILE", null);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        _environment.Dispose();
         Directory.Delete(Root, true);
     }
 }

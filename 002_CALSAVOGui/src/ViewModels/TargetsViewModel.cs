@@ -300,14 +300,6 @@ public partial class TargetsViewModel : ViewModelBase, INavigationAware
             return;
         }
 
-        var twice = Headers.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Where(line => line.Contains(':')).GroupBy(line => line[..line.IndexOf(':')].Trim()).FirstOrDefault(g => g.Count() > 1);
-        if (IsWebhook && twice != null)
-        {
-            EditorError = $"Header \"{twice.Key}\" is written twice; write each header once";
-            return;
-        }
-
         // Reject a rename onto an existing target; otherwise it would silently overwrite it.
         if (Targets.Any(t => string.Equals(t.Name, target.Name, StringComparison.OrdinalIgnoreCase)
             && !string.Equals(t.Name, _originalName, StringComparison.OrdinalIgnoreCase)))

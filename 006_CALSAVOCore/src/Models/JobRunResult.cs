@@ -11,7 +11,6 @@ public class DatabaseResult
     public string DatabaseName { get; init; } = string.Empty;
     public int RowCount { get; init; }
     public Exception? Exception { get; init; }
-    public bool Succeeded => Exception is null;
 }
 
 public class JobRunResult

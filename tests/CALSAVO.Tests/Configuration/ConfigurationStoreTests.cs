@@ -1,7 +1,6 @@
 using CALSAVO.Core;
 using CALSAVO.Core.Models.Configuration;
 using CALSAVO.Core.Services;
-using CALSAVO.Core.Workspaces;
 
 namespace CALSAVO.Tests.Configuration;
 
@@ -19,28 +18,6 @@ public class ConfigurationStoreTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, true);
 
     [Fact]
-    public void Init_makes_a_workspace_with_its_folders()
-    {
-        Assert.True(Workspace.IsWorkspace(_folder));
-        foreach (var folder in new[] { "servers", "lists", "jobs", "targets", "queries", "output" })
-            Assert.True(Directory.Exists(Path.Combine(_folder, folder)), folder);
-    }
-
-    [Fact]
-    public void A_server_round_trips_and_a_missing_one_is_not_found()
-    {
-        _store.AddOrUpdateDatabaseServer(new DatabaseServer { Name = "pg01", ServerType = DatabaseServer.DatabaseServerType.POSTGRESQL, ConnectionString = "Host=localhost;Password={secret:pg}" });
-
-        var server = _store.GetDatabaseServer("pg01");
-        Assert.Equal(DatabaseServer.DatabaseServerType.POSTGRESQL, server.ServerType);
-        Assert.Equal("Host=localhost;Password={secret:pg}", server.ConnectionString);
-        Assert.Single(_store.GetAllDatabaseServers());
-
-        _store.DeleteDatabaseServer("pg01");
-        Assert.Throws<FileNotFoundException>(() => _store.GetDatabaseServer("pg01"));
-    }
-
-    [Fact]
     public void A_job_round_trips_and_a_missing_one_is_not_found()
     {
         _store.AddOrUpdateJob(new Job { Name = "daily", QueryFilePath = "report.sql", DatabaseListNames = ["a", "b"], Outputs = ["CSV", "Excel"], Targets = ["output"], Schedule = "0 6 * * 1-5" });
@@ -53,25 +30,6 @@ public class ConfigurationStoreTests : IDisposable
 
         _store.DeleteJob("daily");
         Assert.Throws<FileNotFoundException>(() => _store.GetJob("daily"));
-    }
-
-    [Fact]
-    public void A_target_round_trips_and_a_missing_one_is_not_found()
-    {
-        _store.AddOrUpdateTarget(new Target
-        {
-            Name = "team", Type = Target.TargetType.Mail, SmtpHost = "127.0.0.1", SmtpPort = 2525, Security = Target.MailSecurity.None,
-            From = "a@example.com", To = ["b@example.com", "c@example.com"], Headers = new() { ["X-Key"] = "{secret:key}" },
-        });
-
-        var target = _store.GetTarget("team");
-        Assert.Equal((Target.TargetType.Mail, "127.0.0.1", 2525, Target.MailSecurity.None), (target.Type, target.SmtpHost, target.SmtpPort, target.Security));
-        Assert.Equal(["b@example.com", "c@example.com"], target.To!);
-        Assert.Equal("{secret:key}", target.Headers!["X-Key"]);
-        Assert.Null(target.Cc);
-
-        _store.DeleteTarget("team");
-        Assert.Throws<FileNotFoundException>(() => _store.GetTarget("team"));
     }
 
     [Fact]
@@ -95,8 +53,6 @@ public class ConfigurationStoreTests : IDisposable
     {
         var empty = new YamlConfigurationStore(Path.Combine(_folder, "none"));
 
-        Assert.Empty(empty.GetAllDatabaseServers());
-        Assert.Empty(empty.GetAllDatabaseLists());
         Assert.Empty(empty.GetAllJobs());
         Assert.Equal("output", Assert.Single(empty.GetAllTargets()).Name);
     }

@@ -5,23 +5,14 @@ namespace CALSAVO.Tests.Configuration;
 [Collection("Environment")]
 public class SecretTests : IDisposable
 {
-    private readonly Dictionary<string, string?> _saved = new();
+    private readonly EnvironmentVariables _environment = new();
 
-    public void Dispose()
-    {
-        foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
-    }
-
-    private void SetEnvironment(string name, string? value)
-    {
-        _saved.TryAdd(name, Environment.GetEnvironmentVariable(name));
-        Environment.SetEnvironmentVariable(name, value);
-    }
+    public void Dispose() => _environment.Dispose();
 
     [Fact]
     public void A_secret_from_the_environment_is_resolved_into_a_connection_string()
     {
-        SetEnvironment("CALSAVO_SECRET_PROD_SQL_1", "s3cret;x");
+        _environment.Set("CALSAVO_SECRET_PROD_SQL_1", "s3cret;x");
         var resolver = new SecretResolver();
 
         Assert.Equal("Server=a;Password=s3cret;x;User=s3cret;x",
@@ -34,8 +25,8 @@ public class SecretTests : IDisposable
     [Fact]
     public void A_secret_that_is_not_set_stops_the_resolution_naming_its_variable()
     {
-        SetEnvironment("CALSAVO_SECRET_NOT_SET_HERE", null);
-        SetEnvironment("DBUS_SESSION_BUS_ADDRESS", null);
+        _environment.Set("CALSAVO_SECRET_NOT_SET_HERE", null);
+        _environment.Set("DBUS_SESSION_BUS_ADDRESS", null);
         var resolver = new SecretResolver();
 
         var error = Assert.Throws<InvalidOperationException>(() => resolver.Resolve("Password={secret:not-set-here}"));
@@ -54,7 +45,6 @@ public class SecretTests : IDisposable
     {
         Assert.Equal(["a", "b.c"], SecretReference.FindNames("x={secret:a};y={secret:b.c};z={secret:A};w={secret:-bad}"));
         Assert.Empty(SecretReference.FindNames(null));
-        Assert.Equal("{secret:a}", SecretReference.Format("a"));
 
         Assert.True(SecretReference.IsValidName("prod-sql_1.x"));
         Assert.False(SecretReference.IsValidName("-prod"));

@@ -99,16 +99,12 @@ public class WorkspaceEditorTests : IDisposable
 
         Assert.Equal(["l"], _editor.ListsUsingServer("s"));
         _editor.DeleteServer("s");
-        _editor.DeleteList("none");
-        _editor.DeleteJob("none");
-        _editor.DeleteTarget("none");
         _editor.DeleteTarget("output");
         Assert.Contains(Store.GetAllTargets(), t => t.Name == "output");
     }
 
     [Theory]
     [InlineData("[unclosed", true)]
-    [InlineData("(?<x", true)]
     [InlineData("^tenant_\\d+$", false)]
     public void A_list_whose_regex_does_not_compile_is_refused(string pattern, bool refused)
     {

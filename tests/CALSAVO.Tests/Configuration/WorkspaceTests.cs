@@ -8,21 +8,15 @@ namespace CALSAVO.Tests.Configuration;
 public class WorkspaceTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("calsavo-workspace-").FullName;
-    private readonly Dictionary<string, string?> _saved = new();
+    private readonly EnvironmentVariables _environment = new();
     private readonly CalsavoSession _session = new(new CalsavoContext());
 
-    public WorkspaceTests() => SetEnvironment("XDG_CONFIG_HOME", Path.Combine(_folder, "config"));
+    public WorkspaceTests() => _environment.Set("XDG_CONFIG_HOME", Path.Combine(_folder, "config"));
 
     public void Dispose()
     {
-        foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
+        _environment.Dispose();
         Directory.Delete(_folder, true);
-    }
-
-    private void SetEnvironment(string name, string? value)
-    {
-        _saved.TryAdd(name, Environment.GetEnvironmentVariable(name));
-        Environment.SetEnvironmentVariable(name, value);
     }
 
     [Fact]
@@ -92,16 +86,16 @@ public class WorkspaceTests : IDisposable
         string bin = Directory.CreateDirectory(Path.Combine(_folder, "bin")).FullName;
         string app = Path.Combine(bin, OperatingSystem.IsWindows() ? "calsavo-gui.exe" : "calsavo-gui");
         File.WriteAllText(app, string.Empty);
-        SetEnvironment("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        _environment.Set("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 
         Assert.Equal(app, Desktop.FindApp());
 
         if (OperatingSystem.IsLinux())
         {
-            SetEnvironment("DISPLAY", null);
-            SetEnvironment("WAYLAND_DISPLAY", null);
+            _environment.Set("DISPLAY", null);
+            _environment.Set("WAYLAND_DISPLAY", null);
             Assert.False(Desktop.IsAvailable);
-            SetEnvironment("WAYLAND_DISPLAY", "wayland-0");
+            _environment.Set("WAYLAND_DISPLAY", "wayland-0");
             Assert.True(Desktop.IsAvailable);
         }
     }

@@ -16,17 +16,14 @@ namespace CALSAVO.Tests.Delivery;
 public class PluginTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("calsavo-plugins-").FullName;
-    private readonly string? _xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-    private readonly string? _license = Environment.GetEnvironmentVariable("CALSAVO_LICENSE_FILE");
+    private readonly EnvironmentVariables _environment = new();
     private readonly PluginCatalog _catalog = new();
 
-    public PluginTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_folder, "config"));
+    public PluginTests() => _environment.Set("XDG_CONFIG_HOME", Path.Combine(_folder, "config"));
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _xdg);
-        Environment.SetEnvironmentVariable("CALSAVO_SECRET_DROP_FOLDER", null);
-        Environment.SetEnvironmentVariable("CALSAVO_LICENSE_FILE", _license);
+        _environment.Dispose();
         Directory.Delete(_folder, true);
     }
 
@@ -126,12 +123,12 @@ public class PluginTests : IDisposable
     [Fact]
     public async Task A_job_writes_a_plugin_output_and_delivers_it_through_a_plugin_target()
     {
-        Environment.SetEnvironmentVariable("CALSAVO_LICENSE_FILE", Path.Combine(_folder, "license.json"));
+        _environment.Set("CALSAVO_LICENSE_FILE", Path.Combine(_folder, "license.json"));
         var installer = new PluginInstaller(_catalog);
         installer.Install(WritePlugin("pipes", Manifest("pipes", "1", output: true)));
         installer.Install(WritePlugin("drop", Manifest("drop", "1", output: false)));
         var drop = Directory.CreateDirectory(Path.Combine(_folder, "drop")).FullName;
-        Environment.SetEnvironmentVariable("CALSAVO_SECRET_DROP_FOLDER", drop);
+        _environment.Set("CALSAVO_SECRET_DROP_FOLDER", drop);
         var databases = Directory.CreateDirectory(Path.Combine(_folder, "databases")).FullName;
         using (var connection = new SqliteConnection($"Data Source={Path.Combine(databases, "shop.db")};Pooling=False"))
         {

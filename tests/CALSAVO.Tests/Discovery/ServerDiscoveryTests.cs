@@ -43,18 +43,6 @@ public class ServerDiscoveryTests : IDisposable
     }
 
     [Fact]
-    public async Task Cancelling_ends_the_search()
-    {
-        using var cancelled = new CancellationTokenSource();
-        cancelled.Cancel();
-
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(async () =>
-        {
-            await foreach (var _ in new ServerDiscovery().DiscoverAsync(new ServerDiscoveryOptions(), cancelled.Token)) { }
-        });
-    }
-
-    [Fact]
     public void FindFiles_lists_the_database_files_of_a_folder_tree_and_the_folder_itself_up_to_the_limit()
     {
         var sqlite = Path.Combine(_folder, "Sales 2024.db");

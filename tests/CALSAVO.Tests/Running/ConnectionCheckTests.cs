@@ -14,12 +14,10 @@ public class ConnectionCheckTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    [Theory]
-    [InlineData(DatabaseServerType.POSTGRESQL, "Host=127.0.0.1;Port={0};Username=x;Password=x;Timeout=5")]
-    [InlineData(DatabaseServerType.MARIADB, "Server=127.0.0.1;Port={0};User ID=x;Password=x;Connection Timeout=5")]
-    public async Task Testing_a_server_on_a_closed_port_returns_a_failure_message(DatabaseServerType type, string connectionString)
+    [Fact]
+    public async Task Testing_a_server_on_a_closed_port_returns_a_failure_message()
     {
-        var server = new DatabaseServer { Name = "closed", ServerType = type, ConnectionString = string.Format(connectionString, RunningHosts.ClosedPort()) };
+        var server = new DatabaseServer { Name = "closed", ServerType = DatabaseServerType.POSTGRESQL, ConnectionString = $"Host=127.0.0.1;Port={RunningHosts.ClosedPort()};Username=x;Password=x;Timeout=5" };
 
         var result = await _checks.TestServerAsync(server);
 

@@ -25,10 +25,8 @@ namespace CALSAVO.Tests.Running;
 [Collection("Environment")]
 public class JobRunnerTests : IDisposable
 {
-    private static readonly string[] Variables = ["CALSAVO_LICENSE_FILE", "XDG_CONFIG_HOME", "CALSAVO_SECRET_PG_REPORT", "TMPDIR"];
-
     private readonly string _folder = Directory.CreateTempSubdirectory("calsavo-running-").FullName;
-    private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
+    private readonly EnvironmentVariables _environment = new();
     private readonly string _table = "run_" + Guid.NewGuid().ToString("N")[..10];
     private readonly List<Func<DbConnection>> _seeded = [];
     private readonly string _workspace;
@@ -37,8 +35,8 @@ public class JobRunnerTests : IDisposable
 
     public JobRunnerTests()
     {
-        Environment.SetEnvironmentVariable("CALSAVO_LICENSE_FILE", Path.Combine(_folder, "license.json"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_folder, "config"));
+        _environment.Set("CALSAVO_LICENSE_FILE", Path.Combine(_folder, "license.json"));
+        _environment.Set("XDG_CONFIG_HOME", Path.Combine(_folder, "config"));
         _workspace = Path.Combine(_folder, "workspace");
         _session = new CalsavoSession(new CalsavoContext { WorkingDirectory = _workspace });
         _store = _session.Configuration;
@@ -53,7 +51,7 @@ public class JobRunnerTests : IDisposable
             connection.Open();
             RunningHosts.Execute(connection, $"DROP TABLE IF EXISTS {_table}");
         }
-        foreach (var (variable, value) in _saved) Environment.SetEnvironmentVariable(variable, value);
+        _environment.Dispose();
         Directory.Delete(_folder, true);
     }
 
@@ -116,7 +114,7 @@ public class JobRunnerTests : IDisposable
         Seed(() => new MySqlConnection(new MySqlConnectionStringBuilder(mariadb) { Database = "calsavo_b" }.ConnectionString), "eve", "fay");
 
         // The password comes from a secret, resolved when connecting
-        Environment.SetEnvironmentVariable("CALSAVO_SECRET_PG_REPORT", postgres.Password);
+        _environment.Set("CALSAVO_SECRET_PG_REPORT", postgres.Password);
         postgres.Password = null;
         postgres.Database = null;
         Server("files", DatabaseServerType.SQLITE_FOLDER, Files);
@@ -129,7 +127,7 @@ public class JobRunnerTests : IDisposable
 
         using var services = new ServiceCollection().AddCalsavoCore().BuildServiceProvider();
         services.GetRequiredService<CalsavoContext>().WorkingDirectory = _workspace;
-        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(_folder, "temp")).FullName);
+        _environment.Set("TMPDIR", Directory.CreateDirectory(Path.Combine(_folder, "temp")).FullName);
         var result = await services.GetRequiredService<JobRunner>().RunAsync(job, new JobRunOptions { KeepData = true });
 
         Assert.True(result.Succeeded, string.Join("; ", result.DatabaseResults.Select(r => r.Exception?.Message)
