@@ -85,11 +85,12 @@ public class JobRunner(CalsavoSession session, DatabaseServiceRouter router, Tar
                 }, result, progress, cancellationToken);
             }
 
-            // Without an output directory, the files that stay are the copies in the workspace output folder
+            // Without an output directory, the files that stay are the copies the output target made (the workspace output folder)
             if (string.IsNullOrWhiteSpace(options.OutputDirectory)
-                && result.TargetResults.Any(t => t.Succeeded && string.Equals(t.TargetName, YamlConfigurationStore.OUTPUT, StringComparison.OrdinalIgnoreCase)))
+                && result.TargetResults.Any(t => t.Succeeded && string.Equals(t.TargetName, YamlConfigurationStore.OUTPUT, StringComparison.OrdinalIgnoreCase))
+                && store.GetTarget(YamlConfigurationStore.OUTPUT) is { Type: Target.TargetType.File, Directory: { } directory })
             {
-                result.OutputFiles.AddRange(files.Select(f => Path.Combine(Path.GetFullPath(Path.Combine(workingDirectory, YamlConfigurationStore.OUTPUT)), Path.GetFileName(f))));
+                result.OutputFiles.AddRange(files.Select(f => Path.Combine(Path.GetFullPath(Path.Combine(workingDirectory, directory)), Path.GetFileName(f))));
             }
         }
         finally
