@@ -88,9 +88,10 @@ public class JobRunner(CalsavoSession session, DatabaseServiceRouter router, Tar
             // Without an output directory, the files that stay are the copies the output target made (the workspace output folder)
             if (string.IsNullOrWhiteSpace(options.OutputDirectory)
                 && result.TargetResults.Any(t => t.Succeeded && string.Equals(t.TargetName, YamlConfigurationStore.OUTPUT, StringComparison.OrdinalIgnoreCase))
-                && store.GetTarget(YamlConfigurationStore.OUTPUT) is { Type: Target.TargetType.File, Directory: { } directory })
+                && store.GetTarget(YamlConfigurationStore.OUTPUT) is { Type: Target.TargetType.File } output)
             {
-                result.OutputFiles.AddRange(files.Select(f => Path.Combine(Path.GetFullPath(Path.Combine(workingDirectory, directory)), Path.GetFileName(f))));
+                var folder = TargetDeliveryService.FolderOf(output, workingDirectory);
+                result.OutputFiles.AddRange(files.Select(f => Path.Combine(folder, Path.GetFileName(f))));
             }
         }
         finally

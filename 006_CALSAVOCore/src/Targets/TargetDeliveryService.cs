@@ -75,9 +75,12 @@ public class TargetDeliveryService(SecretResolver secrets, PluginCatalog plugins
         }
     }
 
+    /// <summary>The folder a File target copies into: its directory, relative to the workspace when not absolute.</summary>
+    public static string FolderOf(Target target, string workingDirectory) => Path.GetFullPath(Path.Combine(workingDirectory, target.Directory!));
+
     private static string CopyFiles(Target target, DeliveryRequest request)
     {
-        var directory = Path.GetFullPath(Path.Combine(request.WorkingDirectory, target.Directory!));
+        var directory = FolderOf(target, request.WorkingDirectory);
         Directory.CreateDirectory(directory);
         foreach (var file in request.Files)
         {
