@@ -150,12 +150,12 @@ public class PageTests
             (targets.SmtpHost, targets.From, targets.To) = ("127.0.0.1", "a@example.test", "b@example.test");
             targets.Security = Target.MailSecurity.None;
         });
-        Save("hook", Target.TargetType.Webhook, () => (targets.Url, targets.Headers) = ("http://127.0.0.1:9/{file}", "X-Team: one"));
+        Save("hook", Target.TargetType.Webhook, () => (targets.Url, targets.Headers) = ("http://127.0.0.1:9/{file}", "X-Team: one\nX-Team: two\nx-team: three"));
         Save("plug", Target.TargetType.Plugin, () => Assert.Single(targets.PluginSettings).Value = drop);
 
         var saved = Store(provider).GetAllTargets().ToDictionary(t => t.Name);
         Assert.Equal(Target.MailSecurity.None, saved["mail"].Security);
-        Assert.Equal("one", saved["hook"].Headers!["X-Team"]);
+        Assert.Equal("one", Assert.Single(saved["hook"].Headers!).Value);
         Assert.Equal(("Drop", drop), (saved["plug"].Plugin!, saved["plug"].Settings!["folder"]));
 
         targets.SelectedTarget = targets.Targets.Single(t => t.Name == "copy");

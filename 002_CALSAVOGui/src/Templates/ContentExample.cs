@@ -9,7 +9,7 @@ namespace CALSAVO.Gui.Templates;
 public class ContentExample : TemplatedControl
 {
     public static readonly StyledProperty<object?> ContentProperty =
-        ContentControl.ContentProperty.AddOwner<Panel>();
+        ContentControl.ContentProperty.AddOwner<ContentExample>();
 
     [Content]
     public object? Content

@@ -268,12 +268,12 @@ public partial class TargetsViewModel : ViewModelBase, INavigationAware
     }
 
     /// <summary>Parses the multi-line "Name: value" field into a dictionary, skipping lines
-    /// that don't contain a separator and blank lines; a repeated name keeps its first value.</summary>
+    /// that don't contain a separator and blank lines; a repeated name, in any case, keeps its first value.</summary>
     private static Dictionary<string, string> ParseHeaders(string text) => text
         .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
         .Where(line => line.Contains(':'))
         .Select(line => KeyValuePair.Create(line[..line.IndexOf(':')].Trim(), line[(line.IndexOf(':') + 1)..].Trim()))
-        .DistinctBy(h => h.Key)
+        .DistinctBy(h => h.Key, StringComparer.OrdinalIgnoreCase)
         .ToDictionary();
 
     [RelayCommand]
