@@ -66,5 +66,12 @@ public class FormTests
         Input.Push([K(ConsoleKey.Spacebar), K(ConsoleKey.DownArrow), K(ConsoleKey.Spacebar), K(ConsoleKey.Enter)]);
         lists.Enter();
         Assert.Equal(["a"], lists.Selected);
+
+        // With nothing to choose, opening it keeps the empty selection.
+        var none = new MultiField("Database lists", [], null) { Minimum = 1 };
+        Input.Push([K(ConsoleKey.DownArrow), K(ConsoleKey.Spacebar), K(ConsoleKey.Enter)]);
+        none.Enter();
+        Input.Discard();
+        Assert.Empty(none.Selected);
     }
 }

@@ -28,5 +28,8 @@ public class ListActionTests
     {
         Input.Push([Ui.Key('o')]);
         Assert.Equal(("open", null), Views.List("Database lists", new ListState(), ["Filter"], ["^app[12]"], s => [Ui.Escape(s)], ACTIONS));
+
+        Input.Push([Ui.Key(ConsoleKey.Enter)]);
+        Assert.Equal(0, Views.ChooseIndex("Targets", null, [Ui.Escape("copy [daily]")]));
     }
 }

@@ -259,6 +259,7 @@ internal sealed class MultiField : Field
 
     public override void Enter()
     {
+        if (_options.Count == 0) return;
         var picked = new HashSet<string>(Selected, StringComparer.OrdinalIgnoreCase);
         var index = 0;
         while (true)

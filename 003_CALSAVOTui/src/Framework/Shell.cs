@@ -17,17 +17,20 @@ internal static class Shell
         {
             if (OperatingSystem.IsWindows())
             {
-                Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose();
             }
             else
             {
-                Process.Start(new ProcessStartInfo(OperatingSystem.IsMacOS() ? "open" : "xdg-open")
+                var opener = Process.Start(new ProcessStartInfo(OperatingSystem.IsMacOS() ? "open" : "xdg-open")
                 {
                     UseShellExecute = false,
                     RedirectStandardError = true,
                     RedirectStandardOutput = true,
                     ArgumentList = { target },
-                });
+                })!;
+                // What the opener and the program it starts write is read and dropped, so they never block on a full pipe.
+                _ = Task.WhenAll(opener.StandardOutput.BaseStream.CopyToAsync(Stream.Null),
+                    opener.StandardError.BaseStream.CopyToAsync(Stream.Null)).ContinueWith(_ => opener.Dispose());
             }
             Ui.Flash("Opened " + target, true);
         }

@@ -316,7 +316,7 @@ internal static class Ui
             var tag = Ui.License is { } license
                 ? license.Restricted ? "  [black on yellow] " + Ui.Escape(license.Text) + " [/]" : "  [black on green] " + Ui.Escape(license.Text) + " [/]"
                 : string.Empty;
-            var room = Console.WindowWidth - 1 - 4 - 28 - 2 - (Ui.License is { } shown ? shown.Text.Length + 4 : 0);
+            var room = Console.WindowWidth - 1 - 4 - 32 - 2 - (Ui.License is { } shown ? shown.Text.Length + 4 : 0);
             var line = Ui.Workspace is not null ? $"[grey]{Ui.Escape(Shorten(Ui.Workspace, room))}[/]" : "[grey]No workspace open[/]";
             line += tag;
             bar.AddRow(new Markup("[bold deepskyblue1]CALSAVO[/] [bold]Query Multiple Databases[/]"), new Markup(line));

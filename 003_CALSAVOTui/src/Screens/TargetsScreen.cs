@@ -347,7 +347,9 @@ internal sealed class TargetsScreen
                     target.Url = url.Value;
                     target.Method = method.Id == "POST" ? null : method.Id;
 
-                    var values = headers.Where(h => h.Value.Contains(':')).ToDictionary(
+                    // A repeated name, in any case, keeps its first value.
+                    var values = headers.Where(h => h.Value.Contains(':'))
+                        .DistinctBy(h => h.Value[..h.Value.IndexOf(':')].Trim(), StringComparer.OrdinalIgnoreCase).ToDictionary(
                         h => h.Value[..h.Value.IndexOf(':')].Trim(),
                         h => h.Value[(h.Value.IndexOf(':') + 1)..].Trim(),
                         StringComparer.OrdinalIgnoreCase);
