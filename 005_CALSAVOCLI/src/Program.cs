@@ -342,7 +342,7 @@ internal class Program
 
   /// <summary>
   /// Removes "--workspace &lt;path&gt;" (or "--workspace=&lt;path&gt;") from the arguments and makes that directory current.
-  /// False with an error message when the path does not exist.
+  /// False with an error message when the path is empty or does not exist.
   /// </summary>
   internal static bool TryApplyWorkspaceOption(ref string[] args, out string error)
   {
@@ -369,6 +369,12 @@ internal class Program
       {
         rest.Add(args[i]);
       }
+    }
+
+    if (path == string.Empty)
+    {
+      error = "--workspace requires a path";
+      return false;
     }
 
     if (path != null)

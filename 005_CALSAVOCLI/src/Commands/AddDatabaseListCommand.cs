@@ -96,7 +96,7 @@ namespace CALSAVO.CLI.Commands
 
         public override ValidationResult Validate(CommandContext context, AddEditDatabaseListSettings settings)
         {
-            if (!string.IsNullOrWhiteSpace(settings.FilterType) && !_filterTypeChoices.Contains(settings.FilterType))
+            if (!string.IsNullOrWhiteSpace(settings.FilterType) && !_filterTypeChoices.Contains(settings.FilterType, StringComparer.OrdinalIgnoreCase))
             {
                 return ValidationResult.Error(
                     $"Invalid filter type. Valid values are \"ExactMatch\" or \"Regex\"");

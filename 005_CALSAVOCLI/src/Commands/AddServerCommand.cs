@@ -85,7 +85,7 @@ namespace CALSAVO.CLI.Commands
 
         public override ValidationResult Validate([NotNull] CommandContext context, [NotNull] AddEditServerCommandSettings settings)
         {
-            if (!string.IsNullOrWhiteSpace(settings.ServerType) && !_serverTypeChoices.Contains(settings.ServerType))
+            if (!string.IsNullOrWhiteSpace(settings.ServerType) && !_serverTypeChoices.Contains(settings.ServerType, StringComparer.OrdinalIgnoreCase))
             {
                 return ValidationResult.Error(
                     $"Invalid server type. Valid values are:{Environment.NewLine}{String.Join(Environment.NewLine, _serverTypeChoices)}");

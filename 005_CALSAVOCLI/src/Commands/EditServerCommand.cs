@@ -122,7 +122,7 @@ namespace CALSAVO.CLI.Commands
 
         public override ValidationResult Validate(CommandContext context, AddEditServerCommandSettings settings)
         {
-            if (!string.IsNullOrWhiteSpace(settings.ServerType) && !_serverTypeChoices.Contains(settings.ServerType))
+            if (!string.IsNullOrWhiteSpace(settings.ServerType) && !_serverTypeChoices.Contains(settings.ServerType, StringComparer.OrdinalIgnoreCase))
             {
                 return ValidationResult.Error("Invalid server type. Valid values are:" + Environment.NewLine + string.Join(Environment.NewLine, _serverTypeChoices));
             }

@@ -40,7 +40,9 @@ internal static class TargetEditor
 
         if (settings.Headers is { Length: > 0 })
         {
-            target.Headers = settings.Headers.ToDictionary(
+            target.Headers = settings.Headers
+                .DistinctBy(header => header[..header.IndexOf(':')].Trim(), StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(
                 header => header[..header.IndexOf(':')].Trim(), 
                 header => header[(header.IndexOf(':') + 1)..].Trim());
         }
