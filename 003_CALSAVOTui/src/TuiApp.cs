@@ -71,7 +71,7 @@ internal sealed class TuiApp(IServiceProvider services, CalsavoSession session, 
             Ui.Workspace = Core.Workspaces.Workspace.Open(session, path);
             return true;
         }
-        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or ArgumentException)
         {
             Ui.Flash(ex.Message, false);
             return false;

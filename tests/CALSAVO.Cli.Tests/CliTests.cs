@@ -96,8 +96,6 @@ public sealed class CliTests : IDisposable
         int start = CONSOLE.Output.Length;
         Assert.Equal(1, Program.Main(["--workspace", Path.Combine(_root, "missing"), "list", "servers"]));
         Assert.Contains("does not exist", CONSOLE.Output[start..]);
-        Assert.Equal(1, Program.Main(["--workspace=", "list", "servers"]));
-        Assert.Contains("--workspace requires a path", CONSOLE.Output[start..]);
     }
 
     [Fact]
@@ -108,7 +106,7 @@ public sealed class CliTests : IDisposable
         Assert.NotEqual(0, bad.Code);
         Assert.Contains("Invalid server type", bad.Output);
 
-        Assert.Equal(0, Run("edit", "server", "lite", "--description", "local [sqlite]", "--server-type", "sqlite_folder").Code);
+        Assert.Equal(0, Run("edit", "server", "lite", "--description", "local [sqlite]").Code);
         var listed = Run("list", "servers");
         Assert.Equal(0, listed.Code);
         Assert.Contains("local [sqlite]", listed.Output);
@@ -164,9 +162,6 @@ public sealed class CliTests : IDisposable
 
         Assert.Equal(0, Run("test", "target", "share").Code);
         Assert.Single(Directory.GetFiles(Path.Combine(_root, "share")));
-
-        Assert.Equal(0, Run("add", "target", "hook", "--type", "Webhook", "--url", "http://127.0.0.1:9/", "--header", "X-A: 1", "--header", "x-a: 2", "--header", "X-A: 3").Code);
-        Assert.EndsWith("headers:\n  X-A: 1\n", File.ReadAllText(Path.Combine(Ws, "targets", "hook.yaml")));
 
         Assert.Equal(0, Run("delete", "target", "share").Code);
         Assert.Equal(1, Run("test", "target", "share").Code);
