@@ -51,7 +51,7 @@ public class Program
 
         builder.Services.AddCalsavoCore();
 
-        builder.Services.Configure<AgentOptions>(builder.Configuration.GetSection("Agent"));
+        builder.Services.Configure<AgentOptions>(builder.Configuration.GetSection(AgentOptions.SECTION));
         builder.Services.PostConfigure<AgentOptions>(options =>
         {
             if (!string.IsNullOrWhiteSpace(options.Workspace))
