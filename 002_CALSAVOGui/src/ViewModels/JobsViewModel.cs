@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -70,7 +71,7 @@ public partial class JobsViewModel : ViewModelBase, INavigationAware
     }
 
     [ObservableProperty]
-    private System.Collections.ObjectModel.ObservableCollection<Job> _jobs = new();
+    private ObservableCollection<Job> _jobs = new();
 
     [ObservableProperty]
     private string _dialogTitle = "Add Job";
@@ -94,13 +95,13 @@ public partial class JobsViewModel : ViewModelBase, INavigationAware
     private string _schedule = string.Empty;
 
     [ObservableProperty]
-    private System.Collections.ObjectModel.ObservableCollection<SelectableItem> _databaseListOptions = new();
+    private ObservableCollection<SelectableItem> _databaseListOptions = new();
 
     [ObservableProperty]
-    private System.Collections.ObjectModel.ObservableCollection<SelectableItem> _targetOptions = new();
+    private ObservableCollection<SelectableItem> _targetOptions = new();
 
     [ObservableProperty]
-    private System.Collections.ObjectModel.ObservableCollection<SelectableItem> _outputOptions = new();
+    private ObservableCollection<SelectableItem> _outputOptions = new();
 
     public JobsViewModel(
         CalsavoSession calsavoSession,
@@ -148,7 +149,7 @@ public partial class JobsViewModel : ViewModelBase, INavigationAware
 
         TryRun(() =>
         {
-            Jobs = new System.Collections.ObjectModel.ObservableCollection<Job>(
+            Jobs = new ObservableCollection<Job>(
                 _calsavoSession.Configuration
                     .GetAllJobs()
                     .OrderBy(j => j.Name, StringComparer.OrdinalIgnoreCase));
@@ -179,7 +180,7 @@ public partial class JobsViewModel : ViewModelBase, INavigationAware
         lists.AddRange(selectedLists
             .Where(n => !listNames.Contains(n))
             .Select(n => new SelectableItem(n, true, "does not exist")));
-        DatabaseListOptions = new System.Collections.ObjectModel.ObservableCollection<SelectableItem>(lists);
+        DatabaseListOptions = new ObservableCollection<SelectableItem>(lists);
 
         // Supported output formats; keep selections for formats that are no longer supported
         List<string> outputNames = _jobRunner.AvailableOutputNames.ToList();
@@ -192,7 +193,7 @@ public partial class JobsViewModel : ViewModelBase, INavigationAware
         outputs.AddRange(selectedOutputs
             .Where(s => !outputNames.Any(n => string.Equals(s, n, StringComparison.OrdinalIgnoreCase)))
             .Select(s => new SelectableItem(s, true, "not supported")));
-        OutputOptions = new System.Collections.ObjectModel.ObservableCollection<SelectableItem>(outputs);
+        OutputOptions = new ObservableCollection<SelectableItem>(outputs);
 
         // Targets; keep selections that refer to targets which no longer exist
         List<string> targetNames = _calsavoSession.Configuration
@@ -206,7 +207,7 @@ public partial class JobsViewModel : ViewModelBase, INavigationAware
         targets.AddRange(selectedTargets
             .Where(n => !targetNames.Contains(n, StringComparer.OrdinalIgnoreCase))
             .Select(n => new SelectableItem(n, true, "does not exist")));
-        TargetOptions = new System.Collections.ObjectModel.ObservableCollection<SelectableItem>(targets);
+        TargetOptions = new ObservableCollection<SelectableItem>(targets);
     }
 
     [RelayCommand]

@@ -41,7 +41,7 @@ public partial class MainWindow : Window
         {
             TitlePanel.IsVisible = false;
             TitleBar.Height = 36;
-            TitleButtons.Margin = new Avalonia.Thickness(0, 0, 10, 0);
+            TitleButtons.Margin = new Thickness(0, 0, 10, 0);
             return;
         }
 
@@ -50,13 +50,13 @@ public partial class MainWindow : Window
 
         if (OperatingSystem.IsMacOS())
         {
-            TitlePanel.Margin = new Avalonia.Thickness(MAC_TRAFFIC_LIGHTS_WIDTH, 0, 0, 0);
-            TitleButtons.Margin = new Avalonia.Thickness(0, 0, 10, 0);
+            TitlePanel.Margin = new Thickness(MAC_TRAFFIC_LIGHTS_WIDTH, 0, 0, 0);
+            TitleButtons.Margin = new Thickness(0, 0, 10, 0);
         }
         else
         {
-            TitlePanel.Margin = new Avalonia.Thickness(10, 0, 0, 0);
-            TitleButtons.Margin = new Avalonia.Thickness(0, 0, WINDOWS_CAPTION_BUTTONS_WIDTH, 0);
+            TitlePanel.Margin = new Thickness(10, 0, 0, 0);
+            TitleButtons.Margin = new Thickness(0, 0, WINDOWS_CAPTION_BUTTONS_WIDTH, 0);
         }
     }
 
