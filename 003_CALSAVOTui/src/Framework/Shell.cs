@@ -66,7 +66,7 @@ internal static class Shell
                 info.ArgumentList.Add(argument);
         info.ArgumentList.Add(file);
 
-        var exiting = Console.TreatControlCAsInput;
+        var treatControlC = Console.TreatControlCAsInput;
         try
         {
             Console.TreatControlCAsInput = false;
@@ -84,7 +84,7 @@ internal static class Shell
         }
         finally
         {
-            Console.TreatControlCAsInput = exiting;
+            Console.TreatControlCAsInput = treatControlC;
             Ui.EnterScreen();
             Ui.Refresh();
         }

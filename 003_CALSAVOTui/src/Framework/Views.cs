@@ -383,9 +383,9 @@ internal static class Views
             }
 
             var grid = new Table().Border(TableBorder.Rounded).BorderColor(Color.Grey35);
-            foreach (DataColumn column2 in columns)
+            foreach (DataColumn dataColumn in columns)
             {
-                grid.AddColumn(new TableColumn($"[bold]{Ui.Escape(column2.ColumnName)}[/]").NoWrap());
+                grid.AddColumn(new TableColumn($"[bold]{Ui.Escape(dataColumn.ColumnName)}[/]").NoWrap());
             }
 
             foreach (DataRow row in data.Rows.Cast<DataRow>().Skip(page).Take(size))

@@ -170,7 +170,7 @@ internal sealed class ListsScreen
         }
 
         var names = Lists().Select(l => l.Name).ToList();
-        var field = new TextField("Name", existing?.Name) { Required = true, Validator = n => WorkspaceEditor.ValidateName(n, "Database list", names, existing?.Name) };
+        var name = new TextField("Name", existing?.Name) { Required = true, Validator = n => WorkspaceEditor.ValidateName(n, "Database list", names, existing?.Name) };
         var server = new ChoiceField("Server",
             servers.Select(s => (Ui.Escape(s.Name) + $" [grey]{Ui.Escape(ServerTypeInfo.Describe(s.ServerType))}[/]", s.Name)).ToList(),
             existing?.Server);
@@ -199,12 +199,12 @@ internal sealed class ListsScreen
         };
         var description = new TextField("Description", existing?.Description);
 
-        var form = new Form(existing is null ? "Database lists › Add list" : "Database lists › Edit " + existing.Name, [field, server, mode, databaseNames, pattern, description]);
+        var form = new Form(existing is null ? "Database lists › Add list" : "Database lists › Edit " + existing.Name, [name, server, mode, databaseNames, pattern, description]);
         while (form.Edit())
         {
             DatabaseList list = new()
             {
-                Name = field.Value,
+                Name = name.Value,
                 Server = server.Id!,
                 Type = mode.Id == "regex" ? DatabaseList.FilterType.Regex : DatabaseList.FilterType.ExactMatch,
                 Filter = mode.Id == "regex" ? pattern.Value : string.Join(",", databaseNames.Value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)),

@@ -331,8 +331,8 @@ internal sealed class TargetsScreen
                 case Target.TargetType.Mail:
                     target.SmtpHost = host.Value;
                     target.SmtpPort = port.Number == 587 ? null : port.Number;
-                    var mail = Enum.Parse<Target.MailSecurity>(security.Id);
-                    target.Security = mail == Target.MailSecurity.Auto ? null : mail;
+                    var mailSecurity = Enum.Parse<Target.MailSecurity>(security.Id);
+                    target.Security = mailSecurity == Target.MailSecurity.Auto ? null : mailSecurity;
                     target.UserName = Empty(userName.Value);
                     target.Password = Empty(password!.Value);
                     target.From = from.Value;
