@@ -138,8 +138,7 @@ internal sealed class NumberField : TextField
 
     public override string? Validate()
     {
-        var base_ = base.Validate();
-        return base_ ?? (!int.TryParse(Value, out var number) || number < Min || number > Max
+        return base.Validate() ?? (!int.TryParse(Value, out var number) || number < Min || number > Max
             ? $"{Label}: enter {Min} to {Max}"
             : null);
     }

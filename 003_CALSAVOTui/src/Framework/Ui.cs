@@ -290,7 +290,6 @@ internal static class Ui
 
         public IEnumerable<Segment> Render(RenderOptions options, int maxWidth)
         {
-            var rows = height;
             var layout = new Layout("root").SplitRows(
                 new Layout("header").Size(3).Update(Header()),
                 new Layout("body"),
@@ -305,7 +304,7 @@ internal static class Ui
             {
                 layout["body"].Update(MainArea());
             }
-            return ((IRenderable)layout).Render(options with { Height = rows }, maxWidth);
+            return ((IRenderable)layout).Render(options with { Height = height }, maxWidth);
         }
 
         private static IRenderable Header()

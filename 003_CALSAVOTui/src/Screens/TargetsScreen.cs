@@ -167,12 +167,11 @@ internal sealed class TargetsScreen
     private void Edit(Target? existing)
     {
         var names = Targets().Select(t => t.Name).ToList();
-        var same = existing;
 
         // The setting of a plugin already saved. Editing replaces the whole target, so a value the dialog
         // did not show would be dropped unless it is kept.
         string? Current(string plugin, string name) =>
-            same?.Plugin == plugin && same.Settings is not null && same.Settings.TryGetValue(name, out var value) ? value : null;
+            existing?.Plugin == plugin && existing.Settings is not null && existing.Settings.TryGetValue(name, out var value) ? value : null;
 
         var name = new TextField("Name", existing?.Name)
         {
