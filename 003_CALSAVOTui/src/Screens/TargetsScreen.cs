@@ -103,7 +103,7 @@ internal sealed class TargetsScreen
 
             if (target.Type == Target.TargetType.Mail)
             {
-                details.Add(("SMTP server", $"{target.SmtpHost}:{target.SmtpPort ?? 587}"));
+                details.Add(("SMTP server", $"{target.SmtpHost}:{target.SmtpPort ?? Target.DEFAULT_SMTP_PORT}"));
                 details.Add(("From", target.From));
                 details.Add(("Cc", target.Cc is null ? null : string.Join(", ", target.Cc)));
                 details.Add(("Subject", target.Subject ?? "CALSAVO {job}: {rows} rows from {databases} databases"));
@@ -199,7 +199,7 @@ internal sealed class TargetsScreen
             Required = true,
             Visible = () => type.Id == Target.TargetType.Mail.ToString()
         };
-        var port = new NumberField("Port", existing?.SmtpPort ?? 587, 1, 65535)
+        var port = new NumberField("Port", existing?.SmtpPort ?? Target.DEFAULT_SMTP_PORT, 1, 65535)
         {
             Visible = () => type.Id == Target.TargetType.Mail.ToString()
         };
@@ -329,7 +329,7 @@ internal sealed class TargetsScreen
 
                 case Target.TargetType.Mail:
                     target.SmtpHost = host.Value;
-                    target.SmtpPort = port.Number == 587 ? null : port.Number;
+                    target.SmtpPort = port.Number == Target.DEFAULT_SMTP_PORT ? null : port.Number;
                     var mailSecurity = Enum.Parse<Target.MailSecurity>(security.Id);
                     target.Security = mailSecurity == Target.MailSecurity.Auto ? null : mailSecurity;
                     target.UserName = Empty(userName.Value);
