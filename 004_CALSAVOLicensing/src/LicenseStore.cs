@@ -26,7 +26,7 @@ public sealed class LicenseStore
     {
         lock (_gate)
         {
-            string? d = System.IO.Path.GetDirectoryName(Path); if (!string.IsNullOrEmpty(d)) System.IO.Directory.CreateDirectory(d);
+            string? directory = System.IO.Path.GetDirectoryName(Path); if (!string.IsNullOrEmpty(directory)) System.IO.Directory.CreateDirectory(directory);
             var tmp = Path + ".tmp"; System.IO.File.WriteAllText(tmp, JsonSerializer.Serialize(state, JSON));
             if (!OperatingSystem.IsWindows()) System.IO.File.SetUnixFileMode(tmp, System.IO.UnixFileMode.UserRead | System.IO.UnixFileMode.UserWrite);
             System.IO.File.Move(tmp, Path, overwrite: true);
