@@ -4,7 +4,7 @@
 It answers POST /api/v1/activate, /api/v1/refresh and /api/v1/deactivate the way the
 real server answers a request it refuses: an HTTP error status with the JSON body
 {"error": "<code>", "message": "<text>"} that LicenseService.PostAsync reads
-(004_CALSAVOLicensing/src/TokenResponse.cs, ErrorResponse). It holds no license keys
+(CALSAVO.Licensing/src/TokenResponse.cs, ErrorResponse). It holds no license keys
 and no signing key, so every key is unknown to it and it NEVER issues a token.
 
 Start:  python3 stubs/license-server/license_server.py [--port 5089]
