@@ -29,7 +29,7 @@ public static partial class TargetValidator
 
             case Target.TargetType.Webhook:
                 // {file}, {job} and {secret:name} are filled in at delivery.
-                var url = PLACEHOLDER().Replace(target.Url ?? string.Empty, "x");
+                var url = Placeholder().Replace(target.Url ?? string.Empty, "x");
                 if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
                     return "A Webhook target needs an absolute http:// or https:// URL";
                 if (target.Method is not null && !target.Method.Equals("POST", StringComparison.OrdinalIgnoreCase) && !target.Method.Equals("PUT", StringComparison.OrdinalIgnoreCase))
@@ -52,5 +52,5 @@ public static partial class TargetValidator
     }
 
     [GeneratedRegex(@"\{[^{}]*\}")]
-    private static partial Regex PLACEHOLDER();
+    private static partial Regex Placeholder();
 }
