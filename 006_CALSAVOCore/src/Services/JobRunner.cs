@@ -217,14 +217,14 @@ public class JobRunner(CalsavoSession session, DatabaseServiceRouter router, Tar
         for (var i = 0; i < tables.Length; i++)
         {
             if (tables[i] is not { } table) continue;
-            var targets = table.Columns.Cast<DataColumn>().Select(c => merged.Columns.IndexOf(order.First(n => string.Equals(n, c.ColumnName, StringComparison.OrdinalIgnoreCase)))).ToArray();
+            var positions = table.Columns.Cast<DataColumn>().Select(c => merged.Columns.IndexOf(order.First(n => string.Equals(n, c.ColumnName, StringComparison.OrdinalIgnoreCase)))).ToArray();
             foreach (DataRow row in table.Rows)
             {
                 var values = new object[merged.Columns.Count];
                 Array.Fill(values, DBNull.Value);
                 values[0] = databases[i].Server.Name;
                 values[1] = databases[i].Database;
-                for (var c = 0; c < targets.Length; c++) values[targets[c]] = row[c];
+                for (var c = 0; c < positions.Length; c++) values[positions[c]] = row[c];
                 merged.Rows.Add(values);
             }
         }
