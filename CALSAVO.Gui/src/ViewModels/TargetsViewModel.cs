@@ -471,7 +471,7 @@ public partial class TargetsViewModel : ViewModelBase, INavigationAware
 
     /// <summary>Default SMTP port the mail form pre-fills; an untouched field is not written
     /// to the configuration.</summary>
-    private const decimal DefaultSmtpPort = 587;
+    private const decimal DefaultSmtpPort = Target.DEFAULT_SMTP_PORT;
 
     // ------------------------------------------- Plugin type
     partial void OnSelectedTypeChanged(TargetType value)
