@@ -17,13 +17,13 @@ public class ContentExample : TemplatedControl
         get => GetValue(ContentProperty);
         set
         {
-            if (GetValue(ContentProperty) is ILogical logicalChild)
-                LogicalChildren.Remove(logicalChild);
+            if (GetValue(ContentProperty) is ILogical oldChild)
+                LogicalChildren.Remove(oldChild);
 
             SetValue(ContentProperty, value);
 
-            if (value is ILogical logicalChild2)
-                LogicalChildren.Add(logicalChild2);
+            if (value is ILogical newChild)
+                LogicalChildren.Add(newChild);
         }
     }
 }
